@@ -5,7 +5,6 @@ using Android.Provider;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Extensions;
-using CommunityToolkit.Maui.Layouts;
 using LantaNia.AppModel;
 using LantaNia.AppViews;
 using Microsoft.Maui.ApplicationModel;

@@ -76,7 +76,7 @@ public partial class ServicePage: ContentPage
         // cleared after StopService so a later tap can never stop it twice.
         SockServiceIntent = new Android.Content.Intent(Android.App.Application.Context, typeof(SocketService));
         Android.App.Application.Context.StartForegroundService(SockServiceIntent);
-        DeviceDisplay.KeepScreenOn = true;
+        DeviceDisplay.Current.KeepScreenOn = true;
       }
       else if ((AppModel.Gbl.StatusForOff.IndexOf(SocketTcp.Status) >= 0))
       {
@@ -92,7 +92,7 @@ public partial class ServicePage: ContentPage
           Android.App.Application.Context.StopService(SockServiceIntent);
           SockServiceIntent = null;
         }
-        DeviceDisplay.KeepScreenOn = false;
+        DeviceDisplay.Current.KeepScreenOn = false;
       }
       else
       {

@@ -1,9 +1,6 @@
-using Android.Runtime;
-using Android.Views.Animations;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
-using Java.Security;
 using Plugin.Maui.Audio;
 using SkiaSharp;
 using System;
@@ -15,7 +12,6 @@ using System.Security.Cryptography;
 using LantaNia.AppData;
 using LantaNia.AppLibs;
 using LantaNia.AppServices;
-using static Android.Graphics.ImageDecoder;
 using Microsoft.Maui.Devices.Sensors;
 namespace LantaNia.AppModel
 {

@@ -16,13 +16,11 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using System.Threading;
-using static Android.Graphics.ColorSpace;
 using LantaNia.AppData;
 using LantaNia.AppLibs;
 using LantaNia.AppLogic;
 using LantaNia.AppModel;
-using LantaNia.AppModel.JsonResponses;
-using static Java.Util.Jar.Attributes;
+using static LantaNia.AppModel.JsonResponses;
 using System.Net.Http;
 
 public static class SocketTcp
@@ -829,7 +827,7 @@ public static class SocketTcp
             string prms = $"?mode={mode}&origin={orig}&destination={dest}&key={key}";
 
             dynamic json = Newtonsoft.Json.JsonConvert.DeserializeObject(
-                await HttpHelper.HttpGetRequest("https://maps.googleapis.com/maps/api/", "directions/json", prms));
+                await HttpHelper.HttpGetRequest(AppConfigModel.UrlMaps, "directions/json", prms));
 
             model.Origin.Address = Src.StartLocation.Address;
             model.Origin.Lat = Src.StartLocation.Lat;
