@@ -705,7 +705,7 @@ public partial class ServicePage : ContentPage
             ]);
 
             var httpRet = await HttpHelper.HttpPostRequest("Driver/DropZoneTurn", formData, 0);
-            this.ToastShow(httpRet);
+            ToastShow(httpRet);
         }
         catch (Exception ex)
         {
