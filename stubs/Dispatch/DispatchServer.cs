@@ -282,7 +282,7 @@ public class DispatchServer
         {
             case "Driver/Test": reply = "200OK"; break;
             case "Driver/GetDriver": reply = JsonConvert.SerializeObject(new { Driver = drv }); break;
-            case "Driver/SaveDriver": reply = SaveDriver(JObject.Parse(f["Driver"]), drv); break;
+            case "Driver/SaveDriver": reply = who == null ? Refused : SaveDriver(JObject.Parse(f["Driver"]), drv); break;
             case "Driver/SetDeviceId":
                 if (drv == null) { reply = Refused; break; }
                 string bound = Devices.GetOrAdd(id, f["DeviceId"]);
@@ -321,7 +321,7 @@ public class DispatchServer
                 reply = drv == null ? Refused : "Turno liberado.";
                 break;
             case "Driver/LogError":
-                string report = $"[error-report] driver {(drv == null ? who?[0] ?? "?" : id)}: {f["Message"]}";
+                string report = $"[error-report] {(drv != null ? "driver " + id : who?[0] is { Length: > 0 } e ? e : "?")}: {f["Message"]}";
                 lock (sync) errors.Add(report);
                 Log(report);
                 reply = "OK";
@@ -360,7 +360,8 @@ public class DispatchServer
                 break;
             default: reply = "Ruta desconocida."; break;
         }
-        Log($"[http] {route} {(drv != null ? "driver " + id : who != null ? who[0] : "no token")} {string.Join(" ", f.Where(kv => kv.Key is not ("Token" or "pToken" or "pTrip" or "Driver")).Select(kv => $"{kv.Key}={kv.Value}"))} -> {(reply.Length > 200 ? reply[..200] + "..." : reply)}");
+        string fields = string.Concat(f.Where(kv => kv.Key is not ("Token" or "pToken" or "pTrip" or "Driver")).Select(kv => $" {kv.Key}={kv.Value}"));
+        Log($"[http] {route} {(drv != null ? "driver " + id : who != null ? who[0] : "no token")}{fields} -> {(reply.Length > 200 ? reply[..200] + "..." : reply)}");
         return reply;
     }
 
@@ -380,9 +381,10 @@ public class DispatchServer
             if (FindByEmail(email) != null) return "El correo ya está registrado.";
             id = Drivers.Keys.DefaultIfEmpty(0).Max() + 1;
             sent["Id"] = id;
+            sent["Password"] = Random.Shared.Next(1000, 10000).ToString();
             Drivers[id] = sent;
         }
-        Log($"[register] new driver #{id} {email} ({sent["Name"]}); give a password with: setpw {email} PASSWORD");
+        Log($"[register] new driver #{id} {email} ({sent["Name"]}); password sent by e-mail/sms: {sent["Password"]}");
         return id.ToString();
     }
 
@@ -493,7 +495,7 @@ public class DispatchServer
         Log($"[tcp>{c.DriverId}] {msg}");
     }
 
-    // ---- helpers ----
+    // ---- lookups, tokens, geometry, log ----
 
     JObject FindByEmail(string email) =>
         Drivers.Values.FirstOrDefault(d => string.Equals((string)d["Email"], email?.Trim(), StringComparison.OrdinalIgnoreCase));
