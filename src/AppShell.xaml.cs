@@ -179,7 +179,7 @@ namespace LantaNia
                 // returns; the finally block still runs, so the socket is set up in every case.
                 if (await Gbl.User_.IsLogged() == false)
                 {
-                    await Navigation.PushAsync(new Login());
+                    await MainThread.InvokeOnMainThreadAsync(() => Navigation.PushAsync(new Login()));
                     while (Gbl.User.Id <= 0)
                     {
                         await Task.Delay(1000);

@@ -15,7 +15,9 @@ sealed class PhoneFileSystem : IFileSystem
     public string AppDataDirectory { get; set; }
     public string CacheDirectory => Directory.CreateDirectory(Path.Combine(AppDataDirectory, "cache")).FullName;
 
-    static string PackagePath(string filename) => Path.Combine(AppContext.BaseDirectory, "AppPackage", filename);
+    public static string PackageDirectory { get; set; } = Path.Combine(AppContext.BaseDirectory, "AppPackage");
+
+    static string PackagePath(string filename) => Path.Combine(PackageDirectory, filename);
 
     public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(PackagePath(filename)));
 
@@ -192,6 +194,8 @@ sealed class PhoneDeviceInfo : IDeviceInfo
     public DeviceType DeviceType => DeviceType.Virtual;
 }
 
+// Named sizes are obsolete in MAUI, but the app's pages still use them.
+#pragma warning disable CS0612
 /// <summary>The phone's named font sizes (Android's values), for FontSize="Medium" and the like.</summary>
 sealed class PhoneFontSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
@@ -207,3 +211,4 @@ sealed class PhoneFontSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeSe
         _ => 14,
     };
 }
+#pragma warning restore CS0612

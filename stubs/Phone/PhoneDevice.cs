@@ -38,6 +38,8 @@ public static partial class PhoneDevice
     public static Window Window { get; private set; }
 
     public static string AppDataDirectory => _fileSystem.AppDataDirectory;
+    /// <summary>The folder of the app's package files (the build output's AppPackage unless set).</summary>
+    public static string PackageDirectory { get => PhoneFileSystem.PackageDirectory; set => PhoneFileSystem.PackageDirectory = value; }
     public static NetworkAccess NetworkAccess { get => _connectivity.NetworkAccess; set => _connectivity.NetworkAccess = value; }
     public static bool KeepScreenOn => _display.KeepScreenOn;
     public static string ClipboardText => _clipboard.Text;
@@ -73,7 +75,9 @@ public static partial class PhoneDevice
             SetInternal(typeof(Microsoft.Maui.Media.MediaPicker), "SetDefault", _mediaPicker);
             SetInternal(typeof(AppInfo), "SetCurrent", new PhoneAppInfo());
             SetInternal(typeof(Microsoft.Maui.Devices.DeviceInfo), "SetCurrent", new PhoneDeviceInfo());
+#pragma warning disable CS0612
             DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new PhoneFontSizes());
+#pragma warning restore CS0612
         }
     }
 
@@ -89,7 +93,7 @@ public static partial class PhoneDevice
 
     public static bool IsMainThread => _loop.IsMainThread;
 
-    /// <summary>Runs work on the main thread and waits for it to finish.</summary>
+    /// <summary>Runs work on the main thread; the task ends when the work has finished.</summary>
     public static Task RunOnMain(Func<Task> work) => InvokeOnMain(async () => { await work(); return true; });
 
     public static Task<T> InvokeOnMain<T>(Func<Task<T>> work)
@@ -185,8 +189,17 @@ public static partial class PhoneDevice
         public IReadOnlyList<string> Buttons { get; }
         internal void Answer(string button) => _answer(button);
 
-        public override string ToString() =>
-            $"[{Kind}] {Title}{(Message == null ? "" : " | " + Message)} | {string.Join(" ", Buttons.Select(b => $"<{b}>"))}";
+        public override string ToString() => Text(Message);
+
+        /// <summary>One line, the message cut short: how the screen lists an open alert.</summary>
+        public string Short()
+        {
+            var message = Message?.ReplaceLineEndings(" ");
+            return Text(message?.Length > 70 ? message[..70] + "..." : message);
+        }
+
+        string Text(string message) =>
+            $"[{Kind}] {Title}{(message == null ? "" : " | " + message)} | {string.Join(" ", Buttons.Select(b => $"<{b}>"))}";
     }
 
     /// <summary>The alerts and action sheets open now, the newest last.</summary>

@@ -9,6 +9,12 @@ namespace Phone;
 
 public static partial class PhoneDevice
 {
+    /// <summary>The page the user sees (a popup's page when one is open).</summary>
+    public static Page CurrentPage => OnMain(TopPage);
+
+    /// <summary>A named control of the screen (see Describe), for reading it.</summary>
+    public static object Control(string name) => OnMain(() => Find(name));
+
     /// <summary>The page on top: the newest modal page, else the Shell's current (pushed) page.</summary>
     static Page TopPage()
     {
@@ -68,7 +74,7 @@ public static partial class PhoneDevice
             }
         }
         foreach (var alert in Alerts)
-            text.AppendLine($"open {alert}");
+            text.AppendLine($"open {alert.Short()}");
         return text.ToString().TrimEnd();
     });
 

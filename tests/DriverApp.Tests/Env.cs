@@ -1,0 +1,93 @@
+using System.Net;
+using System.Net.Sockets;
+using Dispatch;
+using LantaNia.AppModel;
+using Phone;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DriverApp.Tests;
+
+/// <summary>
+/// The phone stand-in with the app started through MauiProgram, and the dispatch stand-in on free
+/// local ports that the app's offices settings are pointed at; shared by all tests.
+/// </summary>
+static class Env
+{
+    public const double Lat = 10.98, Lng = -74.80;
+    public static DispatchServer Server { get; private set; }
+    /// <summary>The screen as the app first showed it, before any test acted.</summary>
+    public static string FirstScreen { get; private set; }
+
+    static readonly Lazy<bool> started = new(Start);
+
+    public static void Up() => _ = started.Value;
+
+    static bool Start()
+    {
+        int http = FreePort(), tcp = FreePort();
+        Server = new DispatchServer(http, tcp, Path.Combine(AppContext.BaseDirectory, "dispatch-data.json"));
+        Server.Start();
+        string root = Directory.CreateTempSubdirectory("lantania-tests").FullName;
+        string package = Path.Combine(root, "AppPackage");
+        Directory.CreateDirectory(package);
+        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "AppPackage")))
+            File.Copy(file, Path.Combine(package, Path.GetFileName(file)));
+        string offices = Path.Combine(package, "offices.json");
+        File.WriteAllText(offices, File.ReadAllText(offices).Replace(":5080/", $":{http}/").Replace("5081", tcp.ToString()));
+        PhoneDevice.PackageDirectory = package;
+        PhoneDevice.Install(Path.Combine(root, "data"));
+        PhoneDevice.SetLocation(Lat, Lng);
+        PhoneDevice.StartApp();
+        WaitFor(() => PhoneDevice.Describe().Contains("== Login"), "the Login page");
+        FirstScreen = PhoneDevice.Describe();
+        return true;
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static void WaitFor(Func<bool> condition, string what, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end)
+                throw new TimeoutException($"Waited for {what}. Screen:\n{PhoneDevice.Describe()}\nAlerts: {string.Join("; ", PhoneDevice.Alerts)}");
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>Waits for an alert whose title or text holds this text, answers it and returns its text.</summary>
+    public static string Answer(string text, string button, int seconds = 20)
+    {
+        PhoneDevice.PhoneAlert alert = null;
+        WaitFor(() => (alert = PhoneDevice.Alerts.LastOrDefault(a => (a.Title + "|" + a.Message).Contains(text))) != null, $"an alert with '{text}'", seconds);
+        PhoneDevice.Answer(button);
+        return alert.Message;
+    }
+
+    public static T OnMain<T>(Func<Task<T>> work) => PhoneDevice.InvokeOnMain(work).GetAwaiter().GetResult();
+
+    public static void OnMain(Func<Task> work) => PhoneDevice.RunOnMain(work).GetAwaiter().GetResult();
+
+    /// <summary>Stores this driver as logged in, through the app's own server calls.</summary>
+    public static void LogIn(string email, string password)
+    {
+        Up();
+        if (Gbl.User.Email == email && Gbl.User.Id > 0)
+            return;
+        OnMain(async () =>
+        {
+            Gbl.User = new AppUserModel { Email = email, Password = password };
+            await Gbl.User_.ReadFromServer();
+            await Gbl.User_.SetDeviceId();
+        });
+    }
+}
