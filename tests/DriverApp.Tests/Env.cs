@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using Dispatch;
+using LantaNia;
 using LantaNia.AppModel;
+using LantaNia.AppServices;
 using Phone;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -89,5 +91,31 @@ static class Env
             await Gbl.User_.ReadFromServer();
             await Gbl.User_.SetDeviceId();
         });
+    }
+
+    public const string Email = "carlos@lantania.test", Password = "1234";
+    public const long DriverId = 1;
+
+    /// <summary>Opens the Servicio page and returns it.</summary>
+    public static ServicePage Service()
+    {
+        PhoneDevice.Go("ServicePage");
+        WaitFor(() => PhoneDevice.CurrentPage is ServicePage, "the Servicio page");
+        return (ServicePage)PhoneDevice.CurrentPage;
+    }
+
+    /// <summary>The stored driver goes on line from the Servicio page's on/off button, and waits for trips.</summary>
+    public static ServicePage OnLine()
+    {
+        LogIn(Email, Password);
+        var page = Service();
+        if (SocketTcp.Status == "NONE")
+        {
+            PhoneDevice.Tap("btnOnOff");
+            WaitFor(() => PhoneDevice.Describe().Contains("popup: ConfirmPopup"), "the on/off question");
+            PhoneDevice.Tap("btnYes");
+        }
+        WaitFor(() => SocketTcp.Status == "WAITING" && Server.OnLine.Contains(DriverId), "the driver on line and waiting");
+        return page;
     }
 }
