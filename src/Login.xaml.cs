@@ -107,6 +107,7 @@ public partial class Login : ContentPage
                 {
                     resp = "Existe otro dispositivo asociado.";
                     Gbl.User = new AppUserModel();
+                    await Gbl.User_.Save(Gbl.User);
                 }
             }
         }

@@ -64,6 +64,9 @@ public static partial class PhoneDevice
             // Radio buttons without a name are checked by their text or value.
             foreach (var radio in ((IVisualTreeElement)front).GetVisualTreeDescendants().OfType<RadioButton>().Where(r => !named.Any(c => c.Control == r)))
                 text.AppendLine($"  {"(radio)",-22} {Show(radio)} value={radio.Value}");
+            // Buttons without a name are tapped by their text.
+            foreach (var button in ((IVisualTreeElement)front).GetVisualTreeDescendants().OfType<Button>().Where(b => !named.Any(c => c.Control == b)))
+                text.AppendLine($"  {"(button)",-22} {Show(button)}");
         }
         if (Window.Page is Shell shell)
         {
@@ -139,10 +142,13 @@ public static partial class PhoneDevice
                     return control;
             }
         }
+        var unnamed = ((IVisualTreeElement)Front()).GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Text == name);
+        if (unnamed != null)
+            return unnamed;
         throw new InvalidOperationException($"No control named '{name}' on this screen.");
     }
 
-    /// <summary>Taps a named control: a button, a toolbar item, a check box or switch, or a view with a tap gesture.</summary>
+    /// <summary>Taps a named control (or a button without a name, by its text): a button, a toolbar item, a check box or switch, or a view with a tap gesture.</summary>
     public static void Tap(string name) => OnMain(() =>
     {
         var control = Find(name);

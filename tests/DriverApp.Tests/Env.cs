@@ -83,7 +83,7 @@ static class Env
     public static void LogIn(string email, string password)
     {
         Up();
-        if (Gbl.User.Email == email && Gbl.User.Id > 0)
+        if (OnMain(() => Gbl.User_.IsLogged()) && Gbl.User.Email == email)
             return;
         OnMain(async () =>
         {
