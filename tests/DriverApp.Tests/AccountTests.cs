@@ -153,26 +153,13 @@ public class AccountTests : IDisposable
     [Fact]
     public void CopyOsIdPutsTheDeviceIdOnTheClipboard()
     {
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(output));
-        try
-        {
-            OpenLogin();
-            PhoneDevice.Tap("COPY OSID");
-            Env.WaitFor(() => output.ToString().Contains("[toast] OS-ID copiado al portapapeles."), "the toast");
-            Assert.Equal(Android.Provider.Settings.Secure.DeviceId, PhoneDevice.ClipboardText);
+        OpenLogin();
+        Env.Printed(() => PhoneDevice.Tap("COPY OSID"), "[toast] OS-ID copiado al portapapeles.");
+        Assert.Equal(Android.Provider.Settings.Secure.DeviceId, PhoneDevice.ClipboardText);
 
-            Env.OnMain(() => Clipboard.Default.SetTextAsync(""));
-            output.GetStringBuilder().Clear();
-            PhoneDevice.Go("AboutPage");
-            PhoneDevice.Tap("COPY OSID");
-            Env.WaitFor(() => output.ToString().Contains("[toast] OS-ID copiado al portapapeles."), "the toast");
-            Assert.Equal(Android.Provider.Settings.Secure.DeviceId, PhoneDevice.ClipboardText);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        Env.OnMain(() => Clipboard.Default.SetTextAsync(""));
+        PhoneDevice.Go("AboutPage");
+        Env.Printed(() => PhoneDevice.Tap("COPY OSID"), "[toast] OS-ID copiado al portapapeles.");
+        Assert.Equal(Android.Provider.Settings.Secure.DeviceId, PhoneDevice.ClipboardText);
     }
 }

@@ -75,6 +75,25 @@ static class Env
         return alert.Message;
     }
 
+    /// <summary>Runs the action and waits until the app prints this text (a toast, say); returns what it printed.</summary>
+    public static string Printed(Action action, string text)
+    {
+        var original = Console.Out;
+        var copy = new StringWriter();
+        var printed = TextWriter.Synchronized(copy);
+        Console.SetOut(printed);
+        try
+        {
+            action();
+            WaitFor(() => { lock (printed) return copy.ToString().Contains(text); }, $"'{text}' printed");
+            lock (printed) return copy.ToString();
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+    }
+
     public static T OnMain<T>(Func<Task<T>> work) => PhoneDevice.InvokeOnMain(work).GetAwaiter().GetResult();
 
     public static void OnMain(Func<Task> work) => PhoneDevice.RunOnMain(work).GetAwaiter().GetResult();

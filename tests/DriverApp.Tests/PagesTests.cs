@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Maui.Views;
 using LantaNia;
@@ -60,44 +59,6 @@ public class PagesTests
 
     static bool Reddish(SKColor c) => c.Red > 200 && c.Blue < 60;
     static bool Bluish(SKColor c) => c.Blue > 200 && c.Red < 60;
-
-    /// <summary>Runs the action and returns what the app wrote to standard output meanwhile (toasts), once it holds the text.</summary>
-    static string Printed(Action action, string waitFor)
-    {
-        var original = Console.Out;
-        var copy = new StringWriter();
-        Console.SetOut(new Tee(original, copy));
-        try
-        {
-            action();
-            Env.WaitFor(() => { lock (copy) return copy.ToString().Contains(waitFor); }, $"'{waitFor}' printed");
-            lock (copy) return copy.ToString();
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
-    }
-
-    sealed class Tee(TextWriter first, StringWriter second) : TextWriter
-    {
-        public override Encoding Encoding => first.Encoding;
-        public override void Write(char value)
-        {
-            first.Write(value);
-            lock (second) second.Write(value);
-        }
-        public override void Write(string value)
-        {
-            first.Write(value);
-            lock (second) second.Write(value);
-        }
-        public override void WriteLine(string value)
-        {
-            first.WriteLine(value);
-            lock (second) second.WriteLine(value);
-        }
-    }
 
     static int Count(string table) =>
         Env.OnMain(() => new SQLiteHelper().db.ExecuteScalarAsync<int>($"SELECT COUNT(*) FROM {table}"));
@@ -196,8 +157,8 @@ public class PagesTests
         });
         Assert.True(Count("Messages") > 0 && Count("Trips") > 0);
 
-        Assert.Contains("[toast] Press 2 more times to clear data...", Printed(() => PhoneDevice.Tap("CLEAR DATA"), "Press 2 more"));
-        Assert.Contains("[toast] Press 1 more times to clear data...", Printed(() => PhoneDevice.Tap("CLEAR DATA"), "Press 1 more"));
+        Assert.Contains("[toast] Press 2 more times to clear data...", Env.Printed(() => PhoneDevice.Tap("CLEAR DATA"), "Press 2 more"));
+        Assert.Contains("[toast] Press 1 more times to clear data...", Env.Printed(() => PhoneDevice.Tap("CLEAR DATA"), "Press 1 more"));
         Assert.True(Count("Messages") > 0, "nothing cleared before the third press");
         PhoneDevice.Tap("CLEAR DATA");
         Env.WaitFor(() => { try { return Count("Messages") == 0 && Count("Trips") == 0; } catch (Exception) { return false; } }, "the tables emptied");
