@@ -382,6 +382,7 @@ public class DispatchServer
             id = Drivers.Keys.DefaultIfEmpty(0).Max() + 1;
             sent["Id"] = id;
             sent["Password"] = Random.Shared.Next(1000, 10000).ToString();
+            sent["OfficeId"] = data["OfficeId"];
             Drivers[id] = sent;
         }
         Log($"[register] new driver #{id} {email} ({sent["Name"]}); password sent by e-mail/sms: {sent["Password"]}");
