@@ -61,31 +61,16 @@ namespace CommunityToolkit.Maui
         public object Shape { get; set; }
     }
 
+    /// <summary>
+    /// The popup service pages take from the app's services; the app shows its popups through the
+    /// page extensions.
+    /// </summary>
     public interface IPopupService
     {
-        Task<IPopupResult<T>> ShowPopupAsync<T>(Page page, Popup popup, PopupOptions options = null, CancellationToken token = default);
-        Task ClosePopupAsync(Page page, object result = null);
     }
 
-    /// <summary>
-    /// Shows popups on a page and closes the one on top of its modal stack.
-    /// </summary>
     public class PopupService : IPopupService
     {
-        public Task<IPopupResult<T>> ShowPopupAsync<T>(Page page, Popup popup, PopupOptions options = null, CancellationToken token = default)
-        {
-            return page.ShowPopupAsync<T>(popup, options, token);
-        }
-
-        public Task ClosePopupAsync(Page page, object result = null)
-        {
-            var top = page.Navigation.ModalStack.LastOrDefault() as ContentPage;
-            if (top?.Content is Popup popup)
-            {
-                return popup.CloseAsync(result);
-            }
-            return Task.CompletedTask;
-        }
     }
 
     public static class AppBuilderExtensions

@@ -38,7 +38,7 @@ sealed class PhoneGeolocation : IGeolocation
     /// <summary>The user moves the phone: a fresh fix, raised to listeners on the main thread.</summary>
     public void Set(double latitude, double longitude)
     {
-        // Fixes carry the speed of the last move for two seconds, then the phone stands (meters per second).
+        // Fixes carry the speed of the last move for five seconds, then the phone stands (meters per second).
         var now = DateTimeOffset.Now;
         _speed = _location == null ? 0 : Location.CalculateDistance(_location, latitude, longitude, DistanceUnits.Kilometers) * 1000 / Math.Max(1, (now - _movedAt).TotalSeconds);
         _movedAt = now;
@@ -54,7 +54,7 @@ sealed class PhoneGeolocation : IGeolocation
     {
         Timestamp = DateTimeOffset.Now,
         Accuracy = 5,
-        Speed = DateTimeOffset.Now - _movedAt <= TimeSpan.FromSeconds(2) ? _speed : 0,
+        Speed = DateTimeOffset.Now - _movedAt <= TimeSpan.FromSeconds(5) ? _speed : 0,
     };
 
     public Task<Location> GetLastKnownLocationAsync() => Task.FromResult(Current());
