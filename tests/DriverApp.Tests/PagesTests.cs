@@ -171,14 +171,15 @@ public class PagesTests
     {
         Env.OnLine();
         Open("MsgPage");
-        int before = ((IEnumerable<AppMessageModel>)((CollectionView)PhoneDevice.Control("lstMessages")).ItemsSource).Count();
-        Assert.Equal($"{before} Mensajes", Text("lblCount"));
+        IEnumerable<AppMessageModel> Listed() => (IEnumerable<AppMessageModel>)((CollectionView)PhoneDevice.Control("lstMessages")).ItemsSource;
+        Env.WaitFor(() => Listed() != null, "the stored messages listed");
+        int before = Listed().Count();
+        Env.WaitFor(() => Text("lblCount") == $"{before} Mensajes", "the count shown");
 
         string text = "Recoja al pasajero en la puerta 3 " + DateTime.Now.Ticks;
         long id = Env.Server.SendMessage(Env.DriverId, text);
         Env.WaitFor(() => Text("lblCount") == $"{before + 1} Mensajes", "the list refreshed");
-        var shown = ((IEnumerable<AppMessageModel>)((CollectionView)PhoneDevice.Control("lstMessages")).ItemsSource).ToList();
-        Assert.Contains(shown, m => m.id == id && m.Message == text);
+        Assert.Contains(Listed(), m => m.id == id && m.Message == text);
         Env.WaitFor(() => Env.Server.MessagesAcked.Contains(id), "the message acknowledged");
     }
 }
