@@ -1,3 +1,4 @@
+using CommunityToolkit.Maui.Views;
 using System.Net;
 using System.Net.Sockets;
 using Dispatch;
@@ -94,6 +95,37 @@ static class Env
         }
     }
 
+    /// <summary>Waits for a popup of this type (its class name) on top.</summary>
+    public static void WaitPopup(string type) =>
+        WaitFor(() => PhoneDevice.CurrentPage is ContentPage { Content: Popup popup } && popup.GetType().Name == type, "the " + type);
+
+    public static void WaitNoPopup() => WaitFor(() => PhoneDevice.CurrentPage is not ContentPage { Content: Popup }, "the popup closed");
+
+    /// <summary>The text of a named label or entry of the open popup, else of the Shell's page (also under a popup), else of a page's code-built field.</summary>
+    public static string Text(string name) => OnMain(() =>
+    {
+        var found = (PhoneDevice.CurrentPage is ContentPage { Content: Popup popup } ? popup.FindByName(name) : null)
+            ?? ((Shell)PhoneDevice.Window.Page).CurrentPage.FindByName(name);
+        try
+        {
+            found ??= PhoneDevice.Control(name);
+        }
+        catch (InvalidOperationException)
+        {
+            // Not on the screen yet: nothing shown.
+        }
+        return Task.FromResult(found switch { Label label => label.Text, InputView input => input.Text, _ => found?.ToString() } ?? "");
+    });
+
+    public static bool Enabled(string name) => OnMain(() => Task.FromResult(PhoneDevice.Control(name) is VisualElement { IsEnabled: true, IsVisible: true }));
+
+    /// <summary>Taps a named control once it is visible and enabled.</summary>
+    public static void TapWhenReady(string name)
+    {
+        WaitFor(() => Enabled(name), name + " enabled");
+        PhoneDevice.Tap(name);
+    }
+
     public static T OnMain<T>(Func<Task<T>> work) => PhoneDevice.InvokeOnMain(work).GetAwaiter().GetResult();
 
     public static void OnMain(Func<Task> work) => PhoneDevice.RunOnMain(work).GetAwaiter().GetResult();
@@ -131,7 +163,7 @@ static class Env
         if (SocketTcp.Status == "NONE")
         {
             PhoneDevice.Tap("btnOnOff");
-            WaitFor(() => PhoneDevice.Describe().Contains("popup: ConfirmPopup"), "the on/off question");
+            WaitPopup("ConfirmPopup");
             PhoneDevice.Tap("btnYes");
         }
         WaitFor(() => SocketTcp.Status == "WAITING" && Server.OnLine.Contains(DriverId), "the driver on line and waiting");

@@ -32,9 +32,8 @@ public class OnLineTests
     /// <summary>Taps a page button once it is enabled, and answers the ConfirmPopup it opens with this question.</summary>
     static void Confirm(string button, string question)
     {
-        Env.WaitFor(() => Get<VisualElement>(button).IsEnabled, $"{button} enabled");
-        PhoneDevice.Tap(button);
-        Env.WaitFor(() => PhoneDevice.Describe().Contains("popup: ConfirmPopup"), $"the question '{question}'");
+        Env.TapWhenReady(button);
+        Env.WaitPopup("ConfirmPopup");
         Assert.Equal(question, Get<Label>("lblMessage").Text);
         PhoneDevice.Tap("btnYes");
     }

@@ -24,18 +24,6 @@ public class PagesTests
         return PhoneDevice.CurrentPage;
     }
 
-    /// <summary>The text of a named label or entry of the open popup, else of the Shell's page (also under a popup).</summary>
-    static string Text(string name) => Env.OnMain(() =>
-    {
-        var found = (PhoneDevice.CurrentPage is ContentPage { Content: Popup popup } ? popup.FindByName(name) : null)
-            ?? ((Shell)PhoneDevice.Window.Page).CurrentPage.FindByName(name);
-        return Task.FromResult(found switch { Label label => label.Text, InputView input => input.Text, _ => found?.ToString() });
-    });
-
-    static bool PopupOpen() => PhoneDevice.CurrentPage is ContentPage { Content: Popup };
-
-    static void WaitNoPopup() => Env.WaitFor(() => !PopupOpen(), "the popup closed");
-
     /// <summary>A JPEG, red on its left half and blue on its right, with an EXIF orientation tag.</summary>
     static byte[] Jpeg(int width, int height, ushort orientation)
     {
@@ -68,17 +56,17 @@ public class PagesTests
     {
         Env.LogIn(Env.Email, Env.Password);
         Open("MainPage");
-        Assert.Equal("LANTANIA-BAQ", Text("lblMessage"));
+        Assert.Equal("LANTANIA-BAQ", Env.Text("lblMessage"));
         Assert.Equal(AppConfigModel.OfficeFlag, ((FileImageSource)((Image)PhoneDevice.Control("imgFlag")).Source).File);
-        Assert.Equal("CARLOS PEREZ", Text("lblMessage2"));
-        Assert.Equal("Hola...!", Text("lblMessage1"));
+        Assert.Equal("CARLOS PEREZ", Env.Text("lblMessage2"));
+        Assert.Equal("Hola...!", Env.Text("lblMessage1"));
 
         PhoneDevice.Tap("CounterBtn");
-        Env.WaitFor(() => PhoneDevice.Describe().Contains("popup: TextViewPopup"), "the contact popup");
-        Assert.Contains("contacto@", Text("LblMsg"));
+        Env.WaitPopup("TextViewPopup");
+        Assert.Contains("contacto@", Env.Text("LblMsg"));
         PhoneDevice.Tap("btnOk");
-        WaitNoPopup();
-        Env.WaitFor(() => Regex.IsMatch(Text("lblMessage1"), @"^\d\d:\d\d:\d\d$"), "the time written");
+        Env.WaitNoPopup();
+        Env.WaitFor(() => Regex.IsMatch(Env.Text("lblMessage1"), @"^\d\d:\d\d:\d\d$"), "the time written");
     }
 
     [Fact]
@@ -92,14 +80,14 @@ public class PagesTests
             // The office has not activated him yet (as maria, driver 2, in its data).
             carlos["IsActive"] = false;
             PhoneDevice.Tap("Refrescar");
-            Env.WaitFor(() => Text("lblStatus") == "INACTIVO", "the inactive status");
-            WaitNoPopup();
+            Env.WaitFor(() => Env.Text("lblStatus") == "INACTIVO", "the inactive status");
+            Env.WaitNoPopup();
 
             PhoneDevice.Tap("Solicitar Revisión");
             Env.Answer("Solicitud de revisión registrada.", "OK");
-            Env.WaitFor(() => Text("lblStatus") == "INACTIVO, EN REVISION", "the review shown");
+            Env.WaitFor(() => Env.Text("lblStatus") == "INACTIVO, EN REVISION", "the review shown");
             Assert.True((bool)carlos["IsDocsForReview"], "the stand-in marked the review");
-            WaitNoPopup();
+            Env.WaitNoPopup();
         }
         finally
         {
@@ -107,16 +95,16 @@ public class PagesTests
             carlos["IsDocsForReview"] = false;
         }
         PhoneDevice.Tap("Refrescar");
-        Env.WaitFor(() => Text("lblStatus") == "ACTIVO", "the active status");
-        WaitNoPopup();
+        Env.WaitFor(() => Env.Text("lblStatus") == "ACTIVO", "the active status");
+        Env.WaitNoPopup();
 
         PhoneDevice.Tap("imgSelfie");
-        Env.WaitFor(PopupOpen, "the photo popup");
+        Env.WaitPopup("ImagePopup");
         var popup = (Popup)((ContentPage)PhoneDevice.CurrentPage).Content;
         Assert.Equal("ImagePopup", popup.GetType().Name);
         Assert.Equal((360, 480), (popup.WidthRequest, popup.HeightRequest));
         PhoneDevice.Tap("btnClose");
-        WaitNoPopup();
+        Env.WaitNoPopup();
     }
 
     [Fact]
@@ -144,8 +132,8 @@ public class PagesTests
     {
         Env.LogIn(Env.Email, Env.Password);
         Open("AboutPage");
-        Assert.Equal("VERSION: 1.0 (1)", Text("lblVerSys"));
-        Assert.Equal("OS-ID: " + Android.Provider.Settings.Secure.DeviceId, Text("lblOSId"));
+        Assert.Equal("VERSION: 1.0 (1)", Env.Text("lblVerSys"));
+        Assert.Equal("OS-ID: " + Android.Provider.Settings.Secure.DeviceId, Env.Text("lblOSId"));
         PhoneDevice.Tap("btnTime");
         Env.WaitFor(() => PhoneDevice.LastBrowserUri == "https://iconos8.es/", "the icons link in the browser");
 
@@ -162,7 +150,7 @@ public class PagesTests
         Assert.True(Count("Messages") > 0, "nothing cleared before the third press");
         PhoneDevice.Tap("CLEAR DATA");
         Env.WaitFor(() => { try { return Count("Messages") == 0 && Count("Trips") == 0; } catch (Exception) { return false; } }, "the tables emptied");
-        WaitNoPopup();
+        Env.WaitNoPopup();
         Assert.Equal(Env.DriverId, Env.OnMain(() => new AppUserData().Read()).Id);
     }
 
@@ -174,11 +162,11 @@ public class PagesTests
         IEnumerable<AppMessageModel> Listed() => (IEnumerable<AppMessageModel>)((CollectionView)PhoneDevice.Control("lstMessages")).ItemsSource;
         Env.WaitFor(() => Listed() != null, "the stored messages listed");
         int before = Listed().Count();
-        Env.WaitFor(() => Text("lblCount") == $"{before} Mensajes", "the count shown");
+        Env.WaitFor(() => Env.Text("lblCount") == $"{before} Mensajes", "the count shown");
 
         string text = "Recoja al pasajero en la puerta 3 " + DateTime.Now.Ticks;
         long id = Env.Server.SendMessage(Env.DriverId, text);
-        Env.WaitFor(() => Text("lblCount") == $"{before + 1} Mensajes", "the list refreshed");
+        Env.WaitFor(() => Env.Text("lblCount") == $"{before + 1} Mensajes", "the list refreshed");
         Assert.Contains(Listed(), m => m.id == id && m.Message == text);
         Env.WaitFor(() => Env.Server.MessagesAcked.Contains(id), "the message acknowledged");
     }

@@ -46,21 +46,21 @@ public class TripTests : IDisposable
             LocalNotificationCenter.Current.NotificationReceived -= seen;
         }
         Assert.Equal("ONACCEPT", SocketTcp.Status);
-        Assert.Contains("$12", Text("lblCost"));
-        Assert.StartsWith("RECOGIDA", Text("lblStart"));
-        Assert.StartsWith("DESTINO", Text("lblEnd"));
-        Assert.Matches(@"^5\d\d m$", Text("lblPickDistance"));
-        Assert.Equal("2 min", Text("lblPickTime"));
+        Assert.Contains("$12", Env.Text("lblCost"));
+        Assert.StartsWith("RECOGIDA", Env.Text("lblStart"));
+        Assert.StartsWith("DESTINO", Env.Text("lblEnd"));
+        Assert.Matches(@"^5\d\d m$", Env.Text("lblPickDistance"));
+        Assert.Equal("2 min", Env.Text("lblPickTime"));
 
         PhoneDevice.Tap("btnAccept");
         Env.WaitFor(() => SocketTcp.Status == "ONPICKUP" && Env.Server.TripAcks.Contains($"TripGot {id}"), "the trip taken");
         Assert.Equal(id, Stored(id).id);
-        Env.WaitFor(() => Text("lblClientName") != "" && Stops().Count == 4, "the trip on the page");
+        Env.WaitFor(() => Env.Text("lblClientName") != "" && Stops().Count == 4, "the trip on the page");
         Assert.Equal(new[] { "Service #", "Recogida", "Parada", "Destino" }, Stops().Select(s => s.Details));
         Assert.Equal(Gbl.FixAddressShort("CALLE 80 # 20-10"), Stops()[2].StartLocation.Address);
-        Assert.Equal(((string)Env.Server.Trips[id]["ClientName"]).Split(' ')[0], Text("lblClientName"));
-        Assert.Equal("1.7Km", Text("lblKm"));
-        Assert.Contains("12", Text("lblPrice"));
+        Assert.Equal(((string)Env.Server.Trips[id]["ClientName"]).Split(' ')[0], Env.Text("lblClientName"));
+        Assert.Equal("1.7Km", Env.Text("lblKm"));
+        Assert.Contains("12", Env.Text("lblPrice"));
         var map = (Microsoft.Maui.Controls.Maps.Map)PhoneDevice.Control("map");
         Env.WaitFor(() => map.MapElements.Count == 2, "the routes on the map");
         Assert.Contains(map.Pins, p => p.Label == "Recogida");
@@ -72,31 +72,31 @@ public class TripTests : IDisposable
         // Arriving by GPS: ONFRONT and the cancel countdown, with the left and cancel buttons held.
         PhoneDevice.SetLocation(PickLat - 0.0003, Env.Lng);
         Env.WaitFor(() => SocketTcp.Status == "ONFRONT", "ONFRONT on arrival");
-        Env.WaitFor(() => Text("lblCronoMeter").StartsWith("02:5"), "the cancel countdown");
-        Assert.False(Enabled("btnLeft"));
-        Assert.False(Enabled("btnCancel"));
+        Env.WaitFor(() => Env.Text("lblCronoMeter").StartsWith("02:5"), "the cancel countdown");
+        Assert.False(Env.Enabled("btnLeft"));
+        Assert.False(Env.Enabled("btnCancel"));
 
         // Leaving the pickup by more than 100 m starts the trip and its meter.
         PhoneDevice.SetLocation(PickLat + 0.0015, Env.Lng);
         Env.WaitFor(() => SocketTcp.Status == "ONROUTE" && TaxiMeter.IsRunning, "ONROUTE on leaving");
         Env.WaitFor(() => SocketTcp.Trip.Props.FactKm > 0.15m, "the meter counting from the pickup");
-        TapWhenReady("btnLeft");
+        Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "ONSTOP", "ONSTOP");
-        TapWhenReady("btnLeft");
+        Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "ONROUTE", "ONROUTE after the stop");
 
         // Arriving at the drop-off asks to complete; the price follows.
         PhoneDevice.SetLocation(DropLat - 0.0003, Env.Lng);
-        WaitPopup("ConfirmPopup");
-        Assert.Equal("Desea Completar El Servicio?", Text("lblMessage"));
+        Env.WaitPopup("ConfirmPopup");
+        Assert.Equal("Desea Completar El Servicio?", Env.Text("lblMessage"));
         PhoneDevice.Tap("btnYes");
-        WaitPopup("TextViewPopup");
+        Env.WaitPopup("TextViewPopup");
         Assert.Equal("ONDONE", SocketTcp.Status);
-        Assert.StartsWith("Total $", Text("LblMsg"));
+        Assert.StartsWith("Total $", Env.Text("LblMsg"));
         PhoneDevice.Tap("btnOk");
-        WaitNoPopup();
+        Env.WaitNoPopup();
 
-        TapWhenReady("btnRight");
+        Env.TapWhenReady("btnRight");
         Env.WaitFor(() => SocketTcp.Status == "WAITING", "WAITING after the finish");
         var finished = Env.Server.FinishedTrips.Last();
         Assert.Equal(id, (long)finished["id"]);
@@ -116,7 +116,7 @@ public class TripTests : IDisposable
         AssertStatuses(id, "REJECTED");
         Assert.DoesNotContain(Env.Server.TripAcks, a => a.EndsWith(" " + id));
 
-        TapWhenReady("btnRight");
+        Env.TapWhenReady("btnRight");
         Env.WaitFor(() => SocketTcp.Status == "WAITING", "WAITING after the rejection");
         AssertStatuses(0, "ONACCEPT", "WAITING");
     }
@@ -127,18 +127,18 @@ public class TripTests : IDisposable
         long id = Accept(Offer());
 
         // On the way to the pickup the reasons are the FORWARD ones; closing sends nothing.
-        TapWhenReady("btnCancel");
-        WaitPopup("SelectionItemPopup");
+        Env.TapWhenReady("btnCancel");
+        Env.WaitPopup("SelectionItemPopup");
         Assert.Equal(Reasons("FORWARD"), Choices());
         PhoneDevice.Tap("btnClose");
-        WaitNoPopup();
+        Env.WaitNoPopup();
 
         // In front of the pickup, after the countdown, the CANCEL ones.
         PhoneDevice.SetLocation(PickLat, Env.Lng);
         Env.WaitFor(() => SocketTcp.Status == "ONFRONT", "ONFRONT on arrival");
         EndCountdown();
-        TapWhenReady("btnCancel");
-        WaitPopup("SelectionItemPopup");
+        Env.TapWhenReady("btnCancel");
+        Env.WaitPopup("SelectionItemPopup");
         Assert.Equal(Reasons("CANCEL"), Choices());
         PhoneDevice.Tap(Gbl.TripCancelTypes.Single(t => t.Id == 2).Description);
         Env.WaitFor(() => Env.Server.Statuses.Skip(mark).Any(s => s.Status == "CANCEL"), "CANCEL at the server");
@@ -166,10 +166,10 @@ public class TripTests : IDisposable
     [Fact]
     public void StreetFare()
     {
-        TapWhenReady("btnLeft");
+        Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "BUSY", "BUSY");
         Env.WaitFor(() => Stops().FirstOrDefault()?.StartLocation.Address.StartsWith("TAXIMETRO TARIFA.") == true, "the fare list");
-        TapWhenReady("btnLeft");
+        Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "ONROAD" && TaxiMeter.IsRunning, "ONROAD with the meter running");
 
         // Drives about 170 m north in five moves, some 80 km/h.
@@ -180,27 +180,27 @@ public class TripTests : IDisposable
         }
         Env.WaitFor(() => TaxiMeter.TotalKm > 0.15 && SocketTcp.Trip.Props.FactKm > 0.15m, "the meter's distance");
         Assert.True(TaxiMeter.TotalSecs >= 5);
-        Assert.Matches("^(🚕|🏁)", Text("lblCronoMeter"));
+        Assert.Matches("^(🚕|🏁)", Env.Text("lblCronoMeter"));
 
-        TapWhenReady("btnLeft");
+        Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "ONSTOP", "ONSTOP");
-        TapWhenReady("btnLeft");
+        Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "ONROAD", "ONROAD after the stop");
 
-        TapWhenReady("btnRight");
-        WaitPopup("ConfirmPopup");
-        Assert.Equal("Desea Completar El Servicio?", Text("lblMessage"));
+        Env.TapWhenReady("btnRight");
+        Env.WaitPopup("ConfirmPopup");
+        Assert.Equal("Desea Completar El Servicio?", Env.Text("lblMessage"));
         PhoneDevice.Tap("btnYes");
-        WaitPopup("TextViewPopup");
+        Env.WaitPopup("TextViewPopup");
         Assert.Equal("ONDONE", SocketTcp.Status);
-        string fare = Text("LblMsg");
+        string fare = Env.Text("LblMsg");
         Assert.StartsWith("Total $", fare);
         Assert.Contains("\n0.2Km.\n", fare);
         PhoneDevice.Tap("btnOk");
-        WaitNoPopup();
+        Env.WaitNoPopup();
 
         int finishedBefore = Env.Server.FinishedTrips.Length;
-        TapWhenReady("btnRight");
+        Env.TapWhenReady("btnRight");
         Env.WaitFor(() => SocketTcp.Status == "WAITING" && Env.Server.FinishedTrips.Length > finishedBefore, "the fare finished");
         var done = Env.Server.FinishedTrips.Last();
         Assert.Equal(0, (long)done["id"]);
@@ -236,8 +236,8 @@ public class TripTests : IDisposable
         Env.WaitFor(() => Env.Server.LastGps.TryGetValue(Env.DriverId, out var g) && Math.Abs((double)g["Lat"] - Env.Lat) < 1e-6, "the driver's position at the server");
         long id = Env.Server.Offer(Env.DriverId, PickLat, Env.Lng, DropLat, Env.Lng, 12000, stops);
         Assert.True(id > 0);
-        WaitPopup("ServiceAcceptPopup");
-        Assert.Equal("NUEVO SERVICIO #" + id, Text("lblTitle"));
+        Env.WaitPopup("ServiceAcceptPopup");
+        Assert.Equal("NUEVO SERVICIO #" + id, Env.Text("lblTitle"));
         return id;
     }
 
@@ -246,20 +246,6 @@ public class TripTests : IDisposable
         PhoneDevice.Tap("btnAccept");
         Env.WaitFor(() => SocketTcp.Status == "ONPICKUP" && SocketTcp.Trip.Props.id == id, "ONPICKUP");
         return id;
-    }
-
-    static void WaitPopup(string type) => Env.WaitFor(() => PhoneDevice.Describe().Contains("popup: " + type), "the " + type);
-
-    static void WaitNoPopup() => Env.WaitFor(() => !PhoneDevice.Describe().Contains("popup: "), "the popup closed");
-
-    static string Text(string name) => Env.OnMain(() => Task.FromResult(((Label)PhoneDevice.Control(name)).Text ?? ""));
-
-    static bool Enabled(string name) => Env.OnMain(() => Task.FromResult(PhoneDevice.Control(name) is VisualElement { IsEnabled: true, IsVisible: true }));
-
-    static void TapWhenReady(string name)
-    {
-        Env.WaitFor(() => Enabled(name), name + " enabled");
-        PhoneDevice.Tap(name);
     }
 
     List<TripStopListViewItem> Stops() =>
@@ -292,7 +278,7 @@ public class TripTests : IDisposable
     /// </summary>
     void EndCountdown()
     {
-        Env.WaitFor(() => Text("lblCronoMeter").StartsWith("02:5"), "the cancel countdown");
+        Env.WaitFor(() => Env.Text("lblCronoMeter").StartsWith("02:5"), "the cancel countdown");
         typeof(ServicePage).GetField("swTimer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, false);
     }
 }
