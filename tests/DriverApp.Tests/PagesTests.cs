@@ -160,9 +160,9 @@ public class PagesTests
         Env.OnLine();
         Open("MsgPage");
         IEnumerable<AppMessageModel> Listed() => (IEnumerable<AppMessageModel>)((CollectionView)PhoneDevice.Control("lstMessages")).ItemsSource;
-        Env.WaitFor(() => Listed() != null, "the stored messages listed");
-        int before = Listed().Count();
-        Env.WaitFor(() => Env.Text("lblCount") == $"{before} Mensajes", "the count shown");
+        // The page may still show an earlier load: wait until it lists what is stored now.
+        int before = Count("Messages");
+        Env.WaitFor(() => Env.Text("lblCount") == $"{before} Mensajes" && Listed()?.Count() == before, "the stored messages listed");
 
         string text = "Recoja al pasajero en la puerta 3 " + DateTime.Now.Ticks;
         long id = Env.Server.SendMessage(Env.DriverId, text);
