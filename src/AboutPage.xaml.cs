@@ -131,8 +131,9 @@ public partial class AboutPage : ContentPage
             }
             return;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            AppModel.Gbl.LogErrorHttp("AboutPage.ClearData:" + ex.Message);
             return;
         }
         finally

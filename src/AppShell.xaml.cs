@@ -122,7 +122,7 @@ namespace LantaNia
                 {
 
                     // Switches to the ride page first so that an accepted trip lands there.
-                    await Shell.Current.GoToAsync("//ServicePage");
+                    await MainThread.InvokeOnMainThreadAsync(() => Shell.Current.GoToAsync("//ServicePage"));
                     MainThread.BeginInvokeOnMainThread(async () =>
                     {
                         try
@@ -146,8 +146,11 @@ namespace LantaNia
 
                             AskForTrip(evt.TripId.ToString());
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            AppModel.Gbl.LogErrorHttp($"AppShell.AcceptTripsData3:{ex.Message}");
+                            // As after a failed trip request, the driver waits for offers again.
+                            await SocketTcp.SetStatus("WAITING", "0");
                         }
                     });
                 }
@@ -187,8 +190,9 @@ namespace LantaNia
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AppModel.Gbl.LogErrorHttp($"AppShell.CheckLog:{ex.Message}");
             }
             finally
             {
@@ -222,8 +226,9 @@ namespace LantaNia
                 });
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AppModel.Gbl.LogErrorHttp($"AppShell.SetSocket:{ex.Message}");
             }
         }
 

@@ -292,9 +292,8 @@ namespace LantaNia
 
 
     /// <summary>
-    /// Errors are logged and swallowed, and the response body is read but ignored, so the caller
-    /// cannot tell whether the upload succeeded. The token travels as a form field named "Token",
-    /// and the file as "pFile".
+    /// Errors are logged and the driver is told, as is a reply without "OK". The token travels as
+    /// a form field named "Token", and the file as "pFile".
     /// </summary>
     public async Task UploadPhoto(Stream fs, string target)
     {
@@ -318,13 +317,16 @@ namespace LantaNia
             form.Add(streamContent, "pFile", $"{Gbl.User.Id}{target}.jpg");
 
             var response = await httpClient.PostAsync(URL, form);
-            await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            string resp = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode || !resp.Contains("OK"))
+              throw new Exception(resp);
           }
         }
       }
       catch (Exception ex)
       {
         Gbl.LogErrorHttp("DriverDocsPage.UploadPhoto:" + ex.Message);
+        await DisplayAlert("LantaNia", "Ha ocurrido un error, intente mas tarde o comunique a soporte.", "OK");
       }
     }
 

@@ -67,8 +67,8 @@ public partial class Login : ContentPage
     {
         try
         {
-            // If reading or showing the privacy notice throws, the catch only logs it and sign-in
-            // still goes on; only an explicit "NO" stops here.
+            // Sign-in goes on only after an explicit "SI"; if reading or showing the privacy notice
+            // throws, the catch logs it and stops here too.
             string content = await Gbl.ReadTextFile("MsgPrivacy.txt");
             bool retE = await DisplayAlert("📜 PRIVACIDAD Y DATOS", content, "SI", "NO");
             if (!retE)
@@ -76,7 +76,7 @@ public partial class Login : ContentPage
                 await DisplayAlert("LANTANIA", "Debe aceptar la política de privacidad para continuar.", "OK");
                 return;
             }
-        } catch (Exception exc) { Gbl.LogErrorHttp("ServicePage.SiginClicked:" + exc.Message); }
+        } catch (Exception exc) { Gbl.LogErrorHttp("ServicePage.SiginClicked:" + exc.Message); return; }
         string resp = "";
         var loadingPopup = new SpinnerPopup(string.Empty);
         try
@@ -85,7 +85,9 @@ public partial class Login : ContentPage
             btnStart.IsEnabled = false;
             IAudioManager audioManager = AudioManager.Current;
             var strm = await FileSystem.OpenAppPackageFileAsync("click_typewriter.wav");
-            audioManager.CreatePlayer(strm).Play();
+            var player = audioManager.CreatePlayer(strm);
+            player.PlaybackEnded += (s, e) => { player.Dispose(); strm.Dispose(); };
+            player.Play();
             Gbl.User.Email = txtEmail.Text.Trim().Replace(" ", "");
             Gbl.User.Password = txtPw.Text.Trim().Replace(" ", "");
             // ReadFromServer is expected to fill Gbl.User. A null user means bad credentials, and
@@ -135,7 +137,9 @@ public partial class Login : ContentPage
             btnForget.IsEnabled = false;
             IAudioManager audioManager = AudioManager.Current;
             var audioStream = await FileSystem.OpenAppPackageFileAsync("click_typewriter.wav");
-            audioManager.CreatePlayer(audioStream).Play();
+            var player = audioManager.CreatePlayer(audioStream);
+            player.PlaybackEnded += (s, e) => { player.Dispose(); audioStream.Dispose(); };
+            player.Play();
             // Unlike sign-in, inner spaces are kept here, so an address containing them fails
             // IsValidEmail.
             Gbl.User.Email = txtEmail.Text.Trim();

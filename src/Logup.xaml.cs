@@ -79,6 +79,8 @@ public partial class Logup : ContentPage
         catch (Exception ex)
         {
             Gbl.LogErrorHttp("ServicePage.SiginClicked:" + ex.Message);
+            // Nothing is sent unless the privacy notice was shown and accepted.
+            return;
         }
 
         string _strResp = "";
@@ -135,6 +137,8 @@ public partial class Logup : ContentPage
         catch (Exception ex)
         {
             Gbl.LogErrorHttp("Logup.RegisterClicked:" + ex.Message);
+            // A field left untouched has no text at all.
+            _strResp = "Debe completar todos los datos.";
         }
         finally
         {

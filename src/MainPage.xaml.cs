@@ -91,8 +91,7 @@ namespace LantaNia
             {
                 DeviceDisplay.Current.KeepScreenOn = true;
                 // Not awaited: the permission requests run on after OnAppearing continues, and
-                // since the method is async void, its rethrown exceptions are not caught by this
-                // try.
+                // since the method is async void, it logs its own errors.
                 CheckPermissions();
 
                 await Task.Run(() =>
@@ -158,8 +157,6 @@ namespace LantaNia
             catch (Exception ex)
             {
                 Gbl.LogErrorHttp("MainPage.CheckPermissions:" + ex.Message);
-
-                throw;
             }
         }
 

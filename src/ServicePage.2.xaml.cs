@@ -125,7 +125,8 @@ public partial class ServicePage: ContentPage
       {
         btnOnOff.IsEnabled = false;
         // The button image follows the event text: any status containing "Start" shows the on
-        // image, everything else shows the off image. The button is left disabled here.
+        // image, everything else shows the off image. The button is left disabled here, until the
+        // status that follows (or the notice that nobody is logged in) enables it.
         if (ev.Status.Contains("Start"))
           btnOnOff.Source = "button_on.png";
         else
@@ -247,12 +248,12 @@ public partial class ServicePage: ContentPage
       btnCancel.IsEnabled = false;
       string _message = "Cancelar/Abandonar Servicio? Elija Un Motivo.";
       SelectionItemPopup _popup = new AppViews.SelectionItemPopup(_message, Census);
-      var resultpopup = await this.ShowPopupAsync(_popup, new PopupOptions() { Shape = null }, CancellationToken.None);
+      var resultpopup = await this.ShowPopupAsync<AppItemIdTextModel>(_popup, new PopupOptions() { Shape = null }, CancellationToken.None);
       // A null result means the popup was closed without a choice, so nothing is sent. The chosen
       // reason id travels as the status argument.
-      if (resultpopup != null)
+      if (resultpopup.Result != null)
       {
-        AppItemIdTextModel item = (AppItemIdTextModel)resultpopup;
+        AppItemIdTextModel item = resultpopup.Result;
         await SocketTcp.SetStatus("CANCEL", item.Id.ToString());
       }
       return;

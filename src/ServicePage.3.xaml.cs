@@ -191,9 +191,9 @@ public partial class ServicePage : ContentPage
         {
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                // In ONPICKUP and ONFRONT, btnLeft stays disabled here; the cancel countdown
-                // re-enables it once it ends.
-                if (args.Status != "ONPICKUP" && args.Status != "ONFRONT")
+                // In ONFRONT, btnLeft stays disabled here; the cancel countdown re-enables it once
+                // it ends.
+                if (args.Status != "ONFRONT")
                 {
                     btnLeft.IsEnabled = true;
                 }
@@ -211,6 +211,9 @@ public partial class ServicePage : ContentPage
             // The question appended here is the alert text. Answering "Si" opens the Login page.
             args.Msg = args.Msg + @", Desea hacer login?";
 
+            // No status follows a start without a driver, so the on/off button is enabled again
+            // here.
+            MainThread.BeginInvokeOnMainThread(() => btnOnOff.IsEnabled = true);
             bool answer = await DisplayAlert("LOG IN?", args.Msg, "Si", "No");
             if (answer)
             {
@@ -344,6 +347,9 @@ public partial class ServicePage : ContentPage
             {
                 btnLeft.IsEnabled = false;
 
+                // Set before the thread starts, so a FreeCancelCounter right after this still
+                // stops it.
+                swTimer = true;
                 thTimeCounter = new System.Threading.Thread(BucleShowCancelButton);
                 thTimeCounter.Start();
             }
@@ -456,7 +462,6 @@ public partial class ServicePage : ContentPage
     {
         try
         {
-            swTimer = true;
             TimeOnly oTime = new TimeOnly(0, 3, 0);
 
             MainThread.BeginInvokeOnMainThread(() =>

@@ -118,8 +118,8 @@ public partial class ServicePage : ContentPage
                         // work.
                         await Task.Run(() => { return true; });
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    { Gbl.LogErrorHttp("ServicePage.ShowStopsListView:" + ex.Message); }
                     return;
                 });
             }
@@ -203,16 +203,21 @@ public partial class ServicePage : ContentPage
             // PlaySound returns as soon as playback is queued, not when the sound ends.
             MainThread.BeginInvokeOnMainThread(async () =>
             {
-                var audioManager = AudioManager.Current;
-                var audioStream = await FileSystem.OpenAppPackageFileAsync(pSoundFile);
-                var player = audioManager.CreatePlayer(audioStream);
-                var tcs = new TaskCompletionSource<bool>();
-                // The player is disposed only after PlaybackEnded completes the task, so it stays
-                // alive for the whole sound.
-                player.PlaybackEnded += (sender, e) => tcs.SetResult(true);
-                player.Play();
-                await tcs.Task;
-                player.Dispose();
+                // An error here is caught inside the queued work, where it happens.
+                try
+                {
+                    var audioManager = AudioManager.Current;
+                    using var audioStream = await FileSystem.OpenAppPackageFileAsync(pSoundFile);
+                    // The player and its stream are disposed only after PlaybackEnded completes
+                    // the task, so they stay alive for the whole sound.
+                    using var player = audioManager.CreatePlayer(audioStream);
+                    var tcs = new TaskCompletionSource<bool>();
+                    player.PlaybackEnded += (sender, e) => tcs.SetResult(true);
+                    player.Play();
+                    await tcs.Task;
+                }
+                catch (Exception ex)
+                { Gbl.LogErrorHttp("ServicePage.PlaySound:" + ex.Message); }
 
                 return;
             });

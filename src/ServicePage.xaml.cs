@@ -502,6 +502,9 @@ public partial class ServicePage : ContentPage
             {
                 try
                 {
+                    // Without a fix the pin stays where it was.
+                    if (args.MyLocation == null)
+                        return;
                     map.Pins.Remove(PinMyLoc);
 
                     if (swOnOff)

@@ -140,11 +140,12 @@ namespace LantaNia.AppData
             string res = "";
             try
             {
-                // A driver with no Id yet is sent with a fixed password before serializing, which
-                // changes the caller's model as well.
+                // A driver with no Id yet is sent with a random password of its own before
+                // serializing, which changes the caller's model as well, so the token below carries
+                // the same password.
                 if (model.Id <= 0)
                 {
-                    model.Password = "123581321";
+                    model.Password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                 }
                 var token = await Gbl.GetCurToken();
                 string strJson = Newtonsoft.Json.JsonConvert.SerializeObject(model);

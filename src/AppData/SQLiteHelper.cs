@@ -81,7 +81,7 @@ namespace LantaNia.AppData
                 db = null;
             }
             catch (TypeInitializationException) { }
-            catch (Exception) { }
+            catch (Exception ex) { Gbl.LogErrorHttp("SQLiteHelper.RecreateDBData:" + ex.Message); }
         }
         /// <summary>
         /// Trip tables are rebuilt only when no trip is left unsynced, so pending trips are never

@@ -112,7 +112,7 @@ namespace LantaNia.AppLibs
             string result = "";
             try
             {
-                result = s;
+                result = s ?? "";
                 result = result.Replace(Environment.NewLine, " ");
                 result = result.Trim();
                 while (result.Contains("  "))

@@ -114,10 +114,10 @@ namespace LantaNia.AppLogic
                     {
                         if (Props.id > 0 && location != null)
                         {
-                            // GPSEndInit must hold JSON for a lat/lng pair, which Read fills in
-                            // from the stored GPSEnd.
-                            AppLatLonModel gps = (AppLatLonModel)await AppLibs.AppMod.JsonToClass(GPSEndInit, typeof(AppLatLonModel));
-                            decimal dist = (decimal)Location.CalculateDistance(new Location(gps.Lat, gps.Lng), location, DistanceUnits.Kilometers);
+                            // GPSEndInit holds JSON for a lat/lng pair, which Read fills in from the
+                            // stored GPSEnd; without a readable one the metered price stands.
+                            AppLatLonModel gps = await AppLibs.AppMod.JsonToClass(GPSEndInit, typeof(AppLatLonModel)) as AppLatLonModel;
+                            decimal dist = gps == null ? decimal.MaxValue : (decimal)Location.CalculateDistance(new Location(gps.Lat, gps.Lng), location, DistanceUnits.Kilometers);
                             decimal maxM = (decimal)0.25; //maximo 250 metros de dif
                             // The passenger's price replaces the metered one only when the driver
                             // ends within 250 m of the agreed drop-off and the meter is not above

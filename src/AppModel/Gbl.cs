@@ -83,11 +83,11 @@ namespace LantaNia.AppModel
             {
                 string fileName = Path.Combine(FileSystem.Current.AppDataDirectory, "LantaniaLog.txt");
 
-                using (FileStream outputStream = File.OpenWrite(fileName))
+                using (FileStream outputStream = new FileStream(fileName, FileMode.Append))
                 {
                     using (StreamWriter streamWriter = new StreamWriter(outputStream))
                     {
-                        await streamWriter.WriteAsync(Msg);
+                        await streamWriter.WriteLineAsync(Msg);
                     }
                 }
             }

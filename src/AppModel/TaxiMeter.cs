@@ -9,6 +9,8 @@ namespace LantaNia.AppModel
     {
         public static bool IsRunning = false;
         private static bool swRun = false;
+        // Each Start begins a new run; loops of an earlier run end at their next check.
+        private static int runId = 0;
         public static event EventHandler GotLap;
         private static void OnLap(EventArgs e)
         {
@@ -86,6 +88,8 @@ namespace LantaNia.AppModel
             }
             catch (Exception x)
             {
+                Gbl.LogErrorHttp("TaxiMeter.Set:" + x.Message);
+                ToastShow("Revice Su GPS!...");
             }
         }
         public static async void Start()
@@ -106,11 +110,12 @@ namespace LantaNia.AppModel
                 TimeBegin = DateTime.Now;
                 TimeEnd = DateTime.Now;
                 swRun = true;
+                int run = ++runId;
                 ThrMain = null;
-                ThrMain = new Thread(new ThreadStart(BucleMain));
+                ThrMain = new Thread(() => BucleMain(run));
                 ThrMain.Start();
                 ThrKmLoc = null;
-                ThrKmLoc = new Thread(new ThreadStart(BucleKmLoc));
+                ThrKmLoc = new Thread(() => BucleKmLoc(run));
                 ThrKmLoc.Start();
             }
             catch (Exception x)
@@ -130,31 +135,31 @@ namespace LantaNia.AppModel
                 Gbl.LogErrorHttp("TaxiMeter.Stop:" + x.Message);
             }
         }
-        private static async void BucleMain()
+        private static async void BucleMain(int run)
         {
             try
             {
                 IsRunning = true;
-                while (swRun)
+                while (swRun && run == runId)
                 {
                     await CalcPriceTime();
                     await Task.Delay(1000);
                 }
-                IsRunning = false;
+                if (run == runId) IsRunning = false;
             }
             catch (Exception x)
             {
-                if (swRun)
+                if (swRun && run == runId)
                 {
-                    BucleMain();
+                    BucleMain(run);
                 }
             }
         }
-        private static async void BucleKmLoc()
+        private static async void BucleKmLoc(int run)
         {
             try
             {
-                while (swRun)
+                while (swRun && run == runId)
                 {
                     await CalcLocKm();
                     await Task.Delay(1000);
@@ -162,9 +167,9 @@ namespace LantaNia.AppModel
             }
             catch (Exception x)
             {
-                if (swRun)
+                if (swRun && run == runId)
                 {
-                    BucleKmLoc();
+                    BucleKmLoc(run);
                 }
             }
         }
@@ -194,6 +199,7 @@ namespace LantaNia.AppModel
             }
             catch (Exception ex)
             {
+                Gbl.LogErrorHttp("TaxiMeter.CalcPriceTime:" + ex.Message);
             }
         }
         public static async Task CalcLocKm()
@@ -218,16 +224,19 @@ namespace LantaNia.AppModel
                         {
                             double distKm = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(GpsEnd, LastGpsLoc, Microsoft.Maui.Devices.Sensors.DistanceUnits.Kilometers);
                             double seconds = (LastGpsLoc.Timestamp - LastGpsTime).TotalSeconds;
-                            double maxDist = 0.003;
+                            // Without a speed there is nothing to bound the step by; with one, the step may be
+                            // at most the distance that speed covers in the time since the last point
+                            // counted (metres to km), plus 20% or 15% of it.
+                            double maxDist = double.MaxValue;
                             if (LastGpsLoc.Speed != null)
                             {
                                 if (LastGpsLoc.Accuracy <= 10)
                                 {
-                                    maxDist = LastGpsLoc.Speed < 2 ? 0.003 : (double)LastGpsLoc.Speed * seconds * 0.2;
+                                    maxDist = LastGpsLoc.Speed < 2 ? 0.003 : (double)LastGpsLoc.Speed * seconds * 1.2 / 1000;
                                 }
                                 else
                                 {
-                                    maxDist = LastGpsLoc.Speed < 1.5 ? 0.003 : (double)LastGpsLoc.Speed * seconds * 0.15;
+                                    maxDist = LastGpsLoc.Speed < 1.5 ? 0.003 : (double)LastGpsLoc.Speed * seconds * 1.15 / 1000;
                                 }
                             }
                             if (distKm >= 0.003 && distKm <= maxDist)
@@ -247,6 +256,7 @@ namespace LantaNia.AppModel
             }
             catch (Exception x)
             {
+                Gbl.LogErrorHttp("TaxiMeter.CalcLocKm:" + x.Message);
             }
         }
     }

@@ -79,8 +79,8 @@ public static class ImageOrientationService
                 // The encoded result is a fresh JPEG at quality 100, so the output no longer
                 // carries the orientation tag and is not rotated twice.
                 using (correctedBitmap) {
-                    var img = SKImage.FromBitmap(correctedBitmap);
-                    var outStream = img.Encode(SKEncodedImageFormat.Jpeg, 100);
+                    using var img = SKImage.FromBitmap(correctedBitmap);
+                    using var outStream = img.Encode(SKEncodedImageFormat.Jpeg, 100);
                     MemoryStream result = new MemoryStream();
                     outStream.SaveTo(result);
                     result.Position = 0;
@@ -128,15 +128,21 @@ public static class ImageOrientationService
     /// </summary>
     public static async Task<Stream?> ResizeImage(Stream imageStream, int wh = 1200) {
         Stream? resultStream = null;
+        // The image is read into memory first, so a failed resize can still give it back.
+        MemoryStream original = new MemoryStream();
         try
         {
             await Task.Run(() => { return true; });
-            PlatformImage orgImage = (PlatformImage)PlatformImage.FromStream(imageStream);
-            PlatformImage scImage = (PlatformImage)orgImage.Downsize(wh, false);
+            imageStream.CopyTo(original);
+            original.Position = 0;
+            PlatformImage orgImage = (PlatformImage)PlatformImage.FromStream(original);
+            PlatformImage scImage = (PlatformImage)orgImage.Downsize(wh, true);
             return scImage.AsStream();
         }catch (Exception ex){
             Console.WriteLine("Error resizing image: " + ex.Message);
-            // Returns null on failure, unlike the other helpers, which return their input.
+            // Like the other helpers, a failure gives back the input image, unresized (the loader
+            // may have closed the copy it was given, whose bytes stay readable).
+            resultStream = new MemoryStream(original.ToArray());
             return resultStream;
         }
 

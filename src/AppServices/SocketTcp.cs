@@ -136,7 +136,7 @@ public static class SocketTcp
             IPAddress = IPAddress.Parse(ServerIP);
             RemoteEp = new IPEndPoint(IPAddress, PortNumber);
         }
-        catch (Exception) { }
+        catch (Exception ex) { Gbl.LogErrorHttp("SocketTcp.Set:" + ex.Message); }
     }
     public static async void Start()
     {
@@ -188,6 +188,8 @@ public static class SocketTcp
             OnStatusOnChange(new StatusOnChangeEventArgs { Status = "Stopping..." });
             OnStopListening();
             SwRun = false;
+            ThrMain = null;
+            SockClient?.Close();
             SockClient = null;
             await SetStatus("NONE", "0");
             ConnSt.OnLine = false;
@@ -256,12 +258,20 @@ public static class SocketTcp
                 {
                     byte[] buffer_ = new byte[1024];
                     int recd = SockClient.Client.Receive(buffer_);
+                    // What has already arrived beyond the buffer (a longer message, or the next ones)
+                    // is read too, and each command in it is handled on its own.
+                    while (recd > 0 && SockClient.Client.Available > 0)
+                    {
+                        Array.Resize(ref buffer_, recd + SockClient.Client.Available);
+                        recd += SockClient.Client.Receive(buffer_, recd, buffer_.Length - recd, SocketFlags.None);
+                    }
                     if (recd > 0)
                     {
                         string data_ = Encoding.UTF8.GetString(buffer_, 0, recd);
                         if (string.IsNullOrEmpty(data_))
                         { ToastShow("Data IsNullOrEmpty..."); return; }
-                        await ManageDataReceived(data_);
+                        foreach (string command in System.Text.RegularExpressions.Regex.Split(data_, @"(?=\[(?:GPS|NOTI|MSG|NEWTURN|VIEWTRIP|CANCELTRIP|AWAKE|ACK)\])"))
+                            if (command != "") await ManageDataReceived(command);
                     }
                     else
                     { ToastShow("Bytes received <= 0 ..."); return; }
@@ -270,8 +280,10 @@ public static class SocketTcp
             else
             { ToastShow("Bytes received <= 0 ..."); return; }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // A switch-off closes the socket under the receive; only a failure while on line is reported.
+            if (SwRun) Gbl.LogErrorHttp("SocketTcp.BucleMain:" + ex.Message);
             return;
         }
         finally
@@ -435,7 +447,7 @@ public static class SocketTcp
             {
                 sw = false;
                 string tripId = trips[0].id.ToString();
-                await ManageTrip(tripId);
+                await ManageTripGet(tripId);
             }
             await Task.Run(() => { return true; });
         }
@@ -554,7 +566,9 @@ public static class SocketTcp
                 string sql = "UPDATE Trips SET Status='CANCELLED' WHERE id=?;";
                 await Sqlite.db.ExecuteAsync(sql, data);
                 await SendAckTripCancel(data);
-                IAudioPlayer player = AudioManager.Current.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("slotmachine_alert.wav"));
+                Stream sound = await FileSystem.OpenAppPackageFileAsync("slotmachine_alert.wav");
+                IAudioPlayer player = AudioManager.Current.CreatePlayer(sound);
+                player.PlaybackEnded += (sender, e) => { player.Dispose(); sound.Dispose(); };
                 player.Play();
             }
             catch (Exception ex)
@@ -775,7 +789,6 @@ public static class SocketTcp
         }
         catch (Exception ex)
         {
-            NullSocket();
             Gbl.LogErrorHttp("SocketTcp.GetLocation:" + ex.Message);
         }
         finally { lock(GPSLoc) GPSLoc = Newtonsoft.Json.JsonConvert.SerializeObject(Loc); }

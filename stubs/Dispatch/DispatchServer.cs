@@ -26,7 +26,7 @@ public class DispatchServer
     // Trip and message ids keep growing across runs, so an app that kept old trips never sees an id again.
     static long lastId = (long)(DateTime.UtcNow - new DateTime(2025, 1, 1)).TotalSeconds * 10;
 
-    class Conn { public TcpClient Client; public NetworkStream Stream; public long DriverId; public DateTime LastSend; }
+    class Conn { public TcpClient Client; public NetworkStream Stream; public long DriverId; }
     class Form : Dictionary<string, string>
     {
         public string FileName;
@@ -476,23 +476,18 @@ public class DispatchServer
         return true;
     }
 
-    bool Send(long driverId, string msg)
+    /// <summary>Sends the text to a driver on line in one write (it may hold several messages).</summary>
+    public bool Send(long driverId, string msg)
     {
         if (!conns.TryGetValue(driverId, out var c)) { Log($"[tcp] driver {driverId} is not on line: {msg}"); return false; }
         try { Write(c, msg); return true; }
         catch (Exception ex) { Log($"[tcp] send to {driverId} failed: {ex.Message}"); return false; }
     }
 
-    // One message per write, 200 ms apart, because the app takes each read as one message.
     void Write(Conn c, string msg)
     {
         lock (c)
-        {
-            var wait = c.LastSend.AddMilliseconds(200) - DateTime.Now;
-            if (wait > TimeSpan.Zero) Thread.Sleep(wait);
             c.Stream.Write(Encoding.UTF8.GetBytes(msg));
-            c.LastSend = DateTime.Now;
-        }
         Log($"[tcp>{c.DriverId}] {msg}");
     }
 

@@ -147,9 +147,9 @@ namespace CommunityToolkit.Maui.Extensions
             return new PopupResult<T> { Result = result is T value ? value : default };
         }
 
-        public static Task<object> ShowPopupAsync(this Page page, Popup popup, PopupOptions options = null, CancellationToken token = default)
+        public static async Task<IPopupResult> ShowPopupAsync(this Page page, Popup popup, PopupOptions options = null, CancellationToken token = default)
         {
-            return popup.Open(page, token);
+            return new PopupResult<object> { Result = await popup.Open(page, token) };
         }
     }
 }

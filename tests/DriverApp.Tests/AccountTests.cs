@@ -131,6 +131,11 @@ public class AccountTests : IDisposable
         OpenLogin();
         PhoneDevice.Tap("btnRegister");
         Env.WaitFor(() => PhoneDevice.CurrentPage is Logup, "the Logup page");
+        // A field left untouched is named as the problem.
+        PhoneDevice.Tap("btnRegister");
+        Env.Answer("PRIVACIDAD", "SI");
+        Env.Answer("Debe completar todos los datos.", "OK");
+
         PhoneDevice.Type("txtFirstName", " ana  maria ");
         PhoneDevice.Type("txtLastName", "torres");
         PhoneDevice.Type("txtPhone", " 3007778899 ");
@@ -148,6 +153,8 @@ public class AccountTests : IDisposable
         Assert.Equal("CALLE 10 # 5-20", (string)driver["Address1"]);
         Assert.Equal("3007778899", (string)driver["Phone1"]);
         Assert.Equal("3007778899", (string)driver["IDNumber"]);
+        // The app sent no fixed password of its own for the new driver.
+        Assert.NotEqual("123581321", Gbl.User.Password);
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using LantaNia.AppLogic;
 using LantaNia.AppModel;
+using Microsoft.Maui.Devices.Sensors;
+using Phone;
 using Xunit;
 
 namespace DriverApp.Tests;
@@ -72,6 +74,34 @@ public class FareTests
         string far = $"{{\"Lat\":{Env.Lat + 0.01},\"Lng\":{Env.Lng}}}";
         Assert.Equal(20000, Calc(true, 10, 20, t => { t.id = 7; t.GuestPriceClientNet = 20000; }, near).Props.PriceClientNet);
         Assert.Equal(15666, Calc(true, 10, 20, t => { t.id = 7; t.GuestPriceClientNet = 20000; }, far).Props.PriceClientNet);
+        // Without a stored drop-off point the metered price stands, and the total is made.
+        Assert.Equal(15666, Calc(true, 10, 20, t => { t.id = 7; t.GuestPriceClientNet = 20000; }, "").Props.PriceTotal);
+    }
+
+    [Fact]
+    public void TheMeterCountsAStepItsSpeedCoversButNotAJump()
+    {
+        // The phone moves some 22 m in a second: its fix reports about 22 m/s.
+        PhoneDevice.SetLocation(Env.Lat - 0.0002, Env.Lng);
+        Thread.Sleep(1000);
+        PhoneDevice.SetLocation(Env.Lat, Env.Lng);
+        try
+        {
+            double Step(double fromLat)
+            {
+                TaxiMeter.TotalKm = 0;
+                TaxiMeter.GpsEnd = new Location(fromLat, Env.Lng);
+                TaxiMeter.LastGpsTime = DateTimeOffset.Now.AddSeconds(-1);
+                TaxiMeter.CalcLocKm().GetAwaiter().GetResult();
+                return TaxiMeter.TotalKm;
+            }
+            Assert.Equal(0.022, Step(Env.Lat - 0.0002), 3);
+            Assert.Equal(0, Step(Env.Lat - 0.009));
+        }
+        finally
+        {
+            PhoneDevice.SetLocation(Env.Lat, Env.Lng);
+        }
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using Phone;
 using Plugin.LocalNotification;
 using Xunit;
 using Map = Microsoft.Maui.Controls.Maps.Map;
+using Newtonsoft.Json.Linq;
 
 namespace DriverApp.Tests;
 
@@ -48,6 +49,16 @@ public class OnLineTests
             "the office seeing the driver off line");
         Assert.True(Received(mark, "[LOGOUT]"));
         Env.WaitFor(() => Src("tbiConnStatus") == "hibernate.png" && Src("btnStatus") == "btn_offline.png", "the toolbar icon and status image off line");
+        Assert.False(SocketTcp.IsRunning);
+
+        // A trip left unfinished on the phone is taken up again on line.
+        long tripId = DateTime.Now.Ticks % 100000000;
+        Env.Server.Trips[tripId] = new JObject
+        {
+            ["id"] = tripId, ["Status"] = "ONROUTE", ["DriverId"] = Id, ["ClientName"] = "ANA RUIZ",
+            ["GPSBegin"] = "{\"Lat\":10.985,\"Lng\":-74.8}", ["GPSEnd"] = "{\"Lat\":11.0,\"Lng\":-74.8}",
+        };
+        Env.OnMain(() => new SQLiteHelper().db.InsertAsync(new AppTripModel { id = tripId, idInDriver = "T" + tripId, Status = "ONROUTE" }));
 
         mark = Env.Server.Lines.Length;
         statuses = Env.Server.Statuses.Length;
@@ -55,6 +66,9 @@ public class OnLineTests
         Env.WaitFor(() => Env.Server.OnLine.Contains(Id) && Env.Server.Statuses.Skip(statuses).Any(s => s.DriverId == Id && s.Status == "WAITING"),
             "the office seeing the driver on line and waiting");
         Assert.Contains(Since(mark), l => l.Contains($"] [LOGIN]{{\"Email\":\"{Env.Email}\",\"Pw\":\"{Env.Password}\"}}"));
+        Env.WaitFor(() => Env.Server.TripAcks.Contains($"TripGot {tripId}") && SocketTcp.Trip.Props.id == tripId && SocketTcp.Status == "ONPICKUP", "the unfinished trip taken up");
+        Assert.True(Env.Server.CancelTrip(tripId));
+        Env.WaitFor(() => SocketTcp.Status == "WAITING", "WAITING after the trip is taken back");
         Env.WaitFor(() => Src("tbiConnStatus") == "encender.png" && Src("btnStatus") == "btn_waiting.png", "the toolbar icon and status image on line");
         Assert.Equal(("btnbussy.png", "btnonturn.png", "button_on.png"), (Src("btnLeft"), Src("btnRight"), Src("btnOnOff")));
     }
@@ -94,10 +108,22 @@ public class OnLineTests
     public void StoresAcknowledgesAndListsAMessage()
     {
         Env.OnLine();
-        string text = "Reunión de conductores a las 5 " + Guid.NewGuid().ToString("N")[..6];
-        long id = Env.Server.SendMessage(Id, text);
-        Assert.NotEqual(0, id);
-        Env.WaitFor(() => Env.Server.MessagesAcked.Contains(id), "the [MSGACK]");
+        // A message longer than one read, and a notification in the same write.
+        string text = string.Concat(Enumerable.Repeat("Reunión de conductores a las 5 en la oficina del centro. ", 30)).Trim() + Guid.NewGuid().ToString("N")[..6];
+        long id = DateTime.Now.Ticks % 100000000;
+        string noti = "Vía 40 cerrada " + id;
+        NotificationRequest shown = null;
+        EventHandler<NotificationEventArgs> seen = (_, e) => { if (e.Request.Description == noti) shown = e.Request; };
+        LocalNotificationCenter.Current.NotificationReceived += seen;
+        try
+        {
+            Assert.True(Env.Server.Send(Id, $"[MSG]{id}|{text}|{DateTime.Now:yyyy-MM-dd HH:mm:ss}[NOTI]{noti}"));
+            Env.WaitFor(() => Env.Server.MessagesAcked.Contains(id) && shown != null, "the [MSGACK] and the notification");
+        }
+        finally
+        {
+            LocalNotificationCenter.Current.NotificationReceived -= seen;
+        }
         var stored = Env.OnMain(() => new SQLiteHelper().db.QueryAsync<AppMessageModel>("SELECT * FROM Messages WHERE id=?", id));
         Assert.Equal(text, Assert.Single(stored).Message);
 
@@ -168,6 +194,23 @@ public class OnLineTests
                 .Single(b => (b.Source as FileImageSource)?.File == "mic_green.png")));
             Env.OnMain(() => { ((Microsoft.Maui.IButton)mic).Clicked(); return Task.CompletedTask; });
             Env.Answer("Función no implementada aún.", "OK");
+
+            // A sound that cannot be played is reported, and the app goes on.
+            string sound = Path.Combine(PhoneDevice.PackageDirectory, "click_typewriter.wav");
+            File.Move(sound, sound + ".away");
+            try
+            {
+                string printed = Env.Printed(() =>
+                {
+                    Env.OnMain(() => { ((Microsoft.Maui.IButton)mic).Clicked(); return Task.CompletedTask; });
+                    Env.Answer("Función no implementada aún.", "OK");
+                }, "ServicePage.PlaySound");
+                Assert.DoesNotContain("[crash]", printed);
+            }
+            finally
+            {
+                File.Move(sound + ".away", sound);
+            }
         }
         finally
         {
@@ -188,6 +231,7 @@ public class OnLineTests
             Confirm("btnOnOff", "¿Encender Aplicación?");
             Assert.Equal("User not yet logged in., Desea hacer login?", Env.Answer("LOG IN?", "No"));
             Assert.DoesNotContain(Id, Env.Server.OnLine);
+            Env.WaitFor(() => Env.Enabled("btnOnOff"), "the on/off button enabled again");
         }
         finally
         {

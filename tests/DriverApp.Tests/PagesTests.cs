@@ -55,7 +55,8 @@ public class PagesTests
     public void HomeShowsOfficeAndDriverAndContactWritesTheTime()
     {
         Env.LogIn(Env.Email, Env.Password);
-        Open("MainPage");
+        // A permission check that fails (it always does here) is reported, and the app goes on.
+        Assert.DoesNotContain("[crash]", Env.Printed(() => Open("MainPage"), "MainPage.CheckPermissions"));
         Assert.Equal("LANTANIA-BAQ", Env.Text("lblMessage"));
         Assert.Equal(AppConfigModel.OfficeFlag, ((FileImageSource)((Image)PhoneDevice.Control("imgFlag")).Source).File);
         Assert.Equal("CARLOS PEREZ", Env.Text("lblMessage2"));
@@ -114,7 +115,8 @@ public class PagesTests
         var page = (DriverDocsPage)Open("DriverDocsPage");
         Env.Server.Photos.TryRemove("drivers/1FACE.jpg", out _);
 
-        var turned = Env.OnMain(() => ImageOrientationService.FixOrientationAsync(new MemoryStream(Jpeg(40, 20, 6))));
+        // Turned; the resize step cannot decode here, so the turned photo comes back as it is.
+        var turned = Env.OnMain(() => ImageOrientationService.FixForWebAsync(new MemoryStream(Jpeg(40, 20, 6))));
         using (var bitmap = SKBitmap.Decode(new MemoryStream(((MemoryStream)turned).ToArray())))
         {
             Assert.Equal((20, 40), (bitmap.Width, bitmap.Height));
@@ -125,6 +127,19 @@ public class PagesTests
         Assert.True(Env.Server.Photos.TryGetValue("drivers/1FACE.jpg", out var received), "the stand-in got drivers/1FACE.jpg");
         using var stored = SKBitmap.Decode(received);
         Assert.Equal((20, 40), (stored.Width, stored.Height));
+
+        // An upload the office refuses is told to the driver.
+        Gbl.User = new AppUserModel { Email = "nadie@lantania.test" };
+        try
+        {
+            var upload = PhoneDevice.RunOnMain(() => page.UploadPhoto(new MemoryStream(Jpeg(40, 20, 1)), "FACE"));
+            Env.Answer("Ha ocurrido un error", "OK");
+            upload.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            Env.LogIn(Env.Email, Env.Password);
+        }
     }
 
     [Fact]

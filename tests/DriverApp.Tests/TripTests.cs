@@ -110,9 +110,25 @@ public class TripTests : IDisposable
     [Fact]
     public void OfferRejected()
     {
-        long id = Offer();
+        // An offer brings the Servicio page up from another page, on the main thread.
+        PhoneDevice.Go("MainPage");
+        Env.WaitFor(() => ((Shell)PhoneDevice.Window.Page).CurrentPage is MainPage, "the Home page");
+        bool? onMain = null;
+        EventHandler<ShellNavigatedEventArgs> navigated = (_, _) => onMain ??= PhoneDevice.IsMainThread;
+        Shell.Current.Navigated += navigated;
+        long id;
+        try
+        {
+            id = Offer();
+        }
+        finally
+        {
+            Shell.Current.Navigated -= navigated;
+        }
+        Assert.True(onMain);
         PhoneDevice.Tap("btnReject");
         Env.WaitFor(() => SocketTcp.Status == "REJECTED", "REJECTED");
+        Assert.IsType<ServicePage>(PhoneDevice.CurrentPage);
         AssertStatuses(id, "REJECTED");
         Assert.DoesNotContain(Env.Server.TripAcks, a => a.EndsWith(" " + id));
 
@@ -133,9 +149,11 @@ public class TripTests : IDisposable
         PhoneDevice.Tap("btnClose");
         Env.WaitNoPopup();
 
-        // In front of the pickup, after the countdown, the CANCEL ones.
-        PhoneDevice.SetLocation(PickLat, Env.Lng);
-        Env.WaitFor(() => SocketTcp.Status == "ONFRONT", "ONFRONT on arrival");
+        // In front of the pickup (the driver says so, some 90 m from it), after the countdown, the
+        // CANCEL ones.
+        PhoneDevice.SetLocation(PickLat - 0.0008, Env.Lng);
+        Env.TapWhenReady("btnLeft");
+        Env.WaitFor(() => SocketTcp.Status == "ONFRONT", "ONFRONT from the left button");
         EndCountdown();
         Env.TapWhenReady("btnCancel");
         Env.WaitPopup("SelectionItemPopup");
@@ -171,6 +189,16 @@ public class TripTests : IDisposable
         Env.WaitFor(() => Stops().FirstOrDefault()?.StartLocation.Address.StartsWith("TAXIMETRO TARIFA.") == true, "the fare list");
         Env.TapWhenReady("btnLeft");
         Env.WaitFor(() => SocketTcp.Status == "ONROAD" && TaxiMeter.IsRunning, "ONROAD with the meter running");
+
+        // Started again (as a second location event may): one loop runs on, a lap a second.
+        int laps = 0;
+        EventHandler lap = (_, _) => Interlocked.Increment(ref laps);
+        Env.OnMain(() => { TaxiMeter.Start(); return Task.CompletedTask; });
+        Thread.Sleep(1500);
+        TaxiMeter.GotLap += lap;
+        Thread.Sleep(3000);
+        TaxiMeter.GotLap -= lap;
+        Assert.InRange(laps, 2, 4);
 
         // Drives about 170 m north in five moves, some 80 km/h.
         for (int i = 1; i <= 5; i++)
