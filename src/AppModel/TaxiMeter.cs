@@ -224,9 +224,9 @@ namespace LantaNia.AppModel
                         {
                             double distKm = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(GpsEnd, LastGpsLoc, Microsoft.Maui.Devices.Sensors.DistanceUnits.Kilometers);
                             double seconds = (LastGpsLoc.Timestamp - LastGpsTime).TotalSeconds;
-                            // Without a speed there is nothing to bound the step by; with one, the step may be
-                            // at most the distance that speed covers in the time since the last point
-                            // counted (metres to km), plus 20% or 15% of it.
+                            // Without a speed there is nothing to bound the step by; with one, the
+                            // step may be at most the distance that speed covers in the time since
+                            // the last point counted (metres to km), plus 20% or 15% of it.
                             double maxDist = double.MaxValue;
                             if (LastGpsLoc.Speed != null)
                             {

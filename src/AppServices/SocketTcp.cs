@@ -40,6 +40,8 @@ public static class SocketTcp
     private static Thread? ThrMain { get; set; }
     private static bool SwRun { get; set; } = false;
     private static bool SwChanging { get; set; } = false;
+    // Each Start begins a new run; a loop of an earlier run does not connect again.
+    private static int RunId { get; set; } = 0;
 
     public static bool IsRunning
     {
@@ -152,7 +154,8 @@ public static class SocketTcp
                 await SetStatus("WAITING", "0");
                 SwRun = true;
                 ThrMain = null;
-                ThrMain = new Thread(BucleMain);
+                int run = ++RunId;
+                ThrMain = new Thread(() => BucleMain(run));
                 ThrMain.Start();
                 OnStartListening();
                 await CheckTripsSolved();
@@ -230,7 +233,7 @@ public static class SocketTcp
         finally { SockClient = null; }
         SwChanging = false;
     }
-    private static async void BucleMain()
+    private static async void BucleMain(int run)
     {
         try
         {
@@ -282,7 +285,8 @@ public static class SocketTcp
         }
         catch (Exception ex)
         {
-            // A switch-off closes the socket under the receive; only a failure while on line is reported.
+            // A switch-off closes the socket under the receive; only a failure while on line is
+            // reported.
             if (SwRun) Gbl.LogErrorHttp("SocketTcp.BucleMain:" + ex.Message);
             return;
         }
@@ -292,7 +296,7 @@ public static class SocketTcp
             ConnSt.OnLine = false;
             OnCheckConnStatus(ConnSt);
             Thread.Sleep(5000);
-            if (SwRun) { BucleMain(); }
+            if (SwRun && run == RunId) { BucleMain(run); }
         }
     }
     private static async Task ManageDataReceived(string data)

@@ -44,6 +44,7 @@ public class OnLineTests
     {
         Env.OnLine();
         int mark = Env.Server.Lines.Length, statuses = Env.Server.Statuses.Length;
+        var off = DateTime.Now;
         Confirm("btnOnOff", "¿Apagar Aplicación?");
         Env.WaitFor(() => !Env.Server.OnLine.Contains(Id) && Env.Server.Statuses.Skip(statuses).Any(s => s.DriverId == Id && s.Status == "NONE"),
             "the office seeing the driver off line");
@@ -71,6 +72,12 @@ public class OnLineTests
         Env.WaitFor(() => SocketTcp.Status == "WAITING", "WAITING after the trip is taken back");
         Env.WaitFor(() => Src("tbiConnStatus") == "encender.png" && Src("btnStatus") == "btn_waiting.png", "the toolbar icon and status image on line");
         Assert.Equal(("btnbussy.png", "btnonturn.png", "button_on.png"), (Src("btnLeft"), Src("btnRight"), Src("btnOnOff")));
+
+        // Back on line within seconds of going off, only the new connection logs in.
+        var settled = off.AddSeconds(7) - DateTime.Now;
+        if (settled > TimeSpan.Zero)
+            Thread.Sleep(settled);
+        Assert.Single(Since(mark), l => l.Contains("] [LOGIN]"));
     }
 
     [Fact]
