@@ -149,7 +149,7 @@ namespace CommunityToolkit.Maui.Extensions
 
         public static async Task<IPopupResult> ShowPopupAsync(this Page page, Popup popup, PopupOptions options = null, CancellationToken token = default)
         {
-            return new PopupResult<object> { Result = await popup.Open(page, token) };
+            return await page.ShowPopupAsync<object>(popup, options, token);
         }
     }
 }
