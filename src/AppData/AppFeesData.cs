@@ -20,8 +20,7 @@ namespace LantaNia.AppData
                 // updates from then on.
                 string sql = "SELECT * FROM Fees WHERE id='1';";
                 int respond = 0;
-                List<AppFeesModel> Lista = new List<AppFeesModel>();
-                Lista = await sqlite.db.QueryAsync<AppFeesModel>(sql);
+                List<AppFeesModel> Lista = await sqlite.db.QueryAsync<AppFeesModel>(sql);
                 if (Lista.Count <= 0)
                 {
                     respond = await sqlite.db.InsertAsync(obj);
@@ -48,8 +47,7 @@ namespace LantaNia.AppData
                 // becomes 0.15. When the table is empty, tbl[0] throws, the error is logged and a
                 // blank model is returned.
                 string sqlText = "SELECT * FROM Fees LIMIT 1;";
-                List<AppFeesModel> tbl = new List<AppFeesModel>();
-                tbl = await sqlite.db.QueryAsync<AppFeesModel>(sqlText);
+                List<AppFeesModel> tbl = await sqlite.db.QueryAsync<AppFeesModel>(sqlText);
                 obj = tbl[0];
                 obj.FeeCompanyX100 /= 100;
                 obj.FeeDiscountX100 /= 100;

@@ -20,8 +20,7 @@ namespace LantaNia.AppData
                 // affected row count as text, or the error message.
                 string sql = "SELECT * FROM Messages WHERE id=?;";
                 int respond = 0;
-                List<AppMessageModel> Lista = new List<AppMessageModel>();
-                Lista = await sqlite.db.QueryAsync<AppMessageModel>(sql, obj.id);
+                List<AppMessageModel> Lista = await sqlite.db.QueryAsync<AppMessageModel>(sql, obj.id);
                 if (Lista.Count <= 0)
                 {
                     respond = await sqlite.db.InsertAsync(obj);
@@ -49,8 +48,7 @@ namespace LantaNia.AppData
             try
             {
                 string sqlText = "SELECT * FROM Messages WHERE id=?;";
-                List<AppMessageModel> tbl = new List<AppMessageModel>();
-                tbl = await sqlite.db.QueryAsync<AppMessageModel>(sqlText, id);
+                List<AppMessageModel> tbl = await sqlite.db.QueryAsync<AppMessageModel>(sqlText, id);
                 obj = tbl[0];
             }
             catch (Exception exc)

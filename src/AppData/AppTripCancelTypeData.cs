@@ -21,8 +21,7 @@ namespace LantaNia.AppData
             {
                 string sql = "SELECT * FROM TripCancelTypes WHERE Id=?;";
                 int respond = 0;
-                List<AppTripCancelTypeModel> Lista = new List<AppTripCancelTypeModel>();
-                Lista = await sqlite.db.QueryAsync<AppTripCancelTypeModel>(sql, obj.Id);
+                List<AppTripCancelTypeModel> Lista = await sqlite.db.QueryAsync<AppTripCancelTypeModel>(sql, obj.Id);
                 if (Lista.Count <= 0)
                 {
                     respond = await sqlite.db.InsertAsync(obj);

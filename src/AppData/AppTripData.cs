@@ -53,8 +53,7 @@ namespace LantaNia.AppData
                     key = obj.idInDriver ?? "";
                 }
                 int respond = 0;
-                List<AppTripModel> Lista = new List<AppTripModel>();
-                Lista = await sqlite.db.QueryAsync<AppTripModel>(sql, key);
+                List<AppTripModel> Lista = await sqlite.db.QueryAsync<AppTripModel>(sql, key);
                 if (Lista.Count <= 0)
                 {
                     respond = await sqlite.db.InsertAsync(obj);

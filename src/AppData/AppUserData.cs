@@ -24,19 +24,18 @@ namespace LantaNia.AppData
             try
             {
                 var strselect = "SELECT * FROM Users Limit 1;";
-                List<AppUserModel> User = new List<AppUserModel>();
-                User = await sqlite.db.QueryAsync<AppUserModel>(strselect);
-                if (User.Count > 0)
+                List<AppUserModel> renglones = await sqlite.db.QueryAsync<AppUserModel>(strselect);
+                if (renglones.Count > 0)
                 {
                     // A row with Id zero or below counts as logged out, and Gbl.User is reset to
                     // an empty model rather than left holding the stale row.
-                    if (User[0].Id <= 0)
+                    if (renglones[0].Id <= 0)
                     {
                         Gbl.User = new AppUserModel();
                         return false;
                     }
 
-                    Gbl.User = User[0];
+                    Gbl.User = renglones[0];
 					MauiProgram.SetServer(Gbl.User.OfficeId);
                     return true;
                 }
@@ -251,8 +250,7 @@ namespace LantaNia.AppData
             try
             {
                 string strselect = "SELECT * FROM Users Limit 1;";
-                List<AppUserModel> renglones = new List<AppUserModel>();
-                renglones = await sqlite.db.QueryAsync<AppUserModel>(strselect);
+                List<AppUserModel> renglones = await sqlite.db.QueryAsync<AppUserModel>(strselect);
                 User = renglones[0];
                 if (User == null)
                 {
@@ -278,8 +276,7 @@ namespace LantaNia.AppData
                 string strselect = "SELECT * FROM Users WHERE Id=?";
                 int rows = 0;
 
-                List<AppUserModel> renglones = new List<AppUserModel>();
-                renglones = await sqlite.db.QueryAsync<AppUserModel>(strselect, obj.Id);
+                List<AppUserModel> renglones = await sqlite.db.QueryAsync<AppUserModel>(strselect, obj.Id);
                 if (renglones.Count <= 0)
                 {
                     rows = await sqlite.db.ExecuteAsync("DELETE FROM Users;");

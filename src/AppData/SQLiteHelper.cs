@@ -93,8 +93,7 @@ namespace LantaNia.AppData
             {
                 db = new SQLiteAsyncConnection(DatabasePath, Flags);
                 string strselect = $"SELECT autoid FROM Trips WHERE Sync=false;";
-                List<AppTripModel> renglones = new List<AppTripModel>();
-                renglones = await db.QueryAsync<AppTripModel>(strselect);
+                List<AppTripModel> renglones = await db.QueryAsync<AppTripModel>(strselect);
                 if (renglones.Count <= 0)
                 {
                     await db.DropTableAsync<AppTripModel>();
