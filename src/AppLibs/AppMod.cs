@@ -95,7 +95,7 @@ namespace LantaNia.AppLibs
             {
                 // One second is 10,000,000 ticks. The product is unchecked, so very large inputs
                 // wrap around.
-                rmsg = pSecs * 10000000;
+                rmsg = pSecs * TimeSpan.TicksPerSecond;
             }
             catch (Exception)
             {

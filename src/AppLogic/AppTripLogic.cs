@@ -78,7 +78,7 @@ namespace LantaNia.AppLogic
                 // The floor applies when the computed price is at or below the app base. A trip
                 // with no id then takes the St base, and a trip with an id takes the app base.
                 if (Props.PriceDriver <= servBase) Props.PriceDriver = Props.id <= 0 ? servBaseS : servBase;
-                Props.PriceDrivNet = Props.PriceDriver + +Props.PriceSurcharge + Props.PriceDrivTip + Props.PriceDrivBonus + priceOtherTotal;
+                Props.PriceDrivNet = Props.PriceDriver + Props.PriceSurcharge + Props.PriceDrivTip + Props.PriceDrivBonus + priceOtherTotal;
                 Props.PriceCompany = Props.PriceDriver * Gbl.FeeParams.FeeCompanyX100;
                 // A dispatch price is added to the company share only for bookings or internal
                 // edits.
@@ -118,7 +118,7 @@ namespace LantaNia.AppLogic
                             // stored GPSEnd; without a readable one the metered price stands.
                             AppLatLonModel gps = await AppLibs.AppMod.JsonToClass(GPSEndInit, typeof(AppLatLonModel)) as AppLatLonModel;
                             decimal dist = gps == null ? decimal.MaxValue : (decimal)Location.CalculateDistance(new Location(gps.Lat, gps.Lng), location, DistanceUnits.Kilometers);
-                            decimal maxM = (decimal)0.25; //maximo 250 metros de dif
+                            decimal maxM = 0.25m; //maximo 250 metros de dif
                             // The passenger's price replaces the metered one only when the driver
                             // ends within 250 m of the agreed drop-off and the meter is not above
                             // that price.
@@ -181,8 +181,8 @@ namespace LantaNia.AppLogic
                 {
                     // Distances are stored in kilometres and divided by 1.609 for miles, so 16.09
                     // km is shown as 10 Mi.
-                    FactDistance = Props.FactKm / (decimal)1.609;
-                    GuestDistance = Props.GuestKm / (decimal)1.609;
+                    FactDistance = Props.FactKm / 1.609m;
+                    GuestDistance = Props.GuestKm / 1.609m;
                     MileKm = "Mi";
                 }
                 await Task.Run(() => true);

@@ -6,7 +6,7 @@ namespace LantaNia.AppModel
         [Serializable]
         public class JsonResponseBasic
         {
-            public string success { get; set; } = "false".ToString().ToLower();
+            public string success { get; set; } = "false";
             public string message { get; set; } = "NONE";
         }
     }
