@@ -330,7 +330,7 @@ public static class SocketTcp
             else if (data.Contains("[AWAKE]"))
             {
                 DateTime now = DateTime.Now;
-                string Ack = $"{"[ACK]"};{Gbl.User.Id};{now.ToString()}";
+                string Ack = $"{AppEventEnum.ACK};{Gbl.User.Id};{now.ToString()}";
                 byte[] buffer1 = Encoding.ASCII.GetBytes(Ack);
                 SockClient.Client.Send(buffer1);
                 ToastShow(data);
@@ -355,8 +355,7 @@ public static class SocketTcp
     {
         try
         {
-            AppLatLonAddModel loc = new AppLatLonAddModel();
-            loc = await GetLocation();
+            AppLatLonAddModel loc = await GetLocation();
             lock (SockClient.Client)
             {
                 string locJson = Newtonsoft.Json.JsonConvert.SerializeObject(loc);
@@ -399,14 +398,13 @@ public static class SocketTcp
             Obj.Props.Message = parts[1].Trim();
             Obj.Props.DateTime = parts[2].Trim();
             Obj.Props.Sync = true;
-            string idXX = await Obj.Save();
+            string resp = await Obj.Save();
 
-            if (Gbl.IsNumber(idXX))
+            if (Gbl.IsNumber(resp))
             {
-                data = $"{"[MSGACK]"}{Obj.Props.id}";
+                data = $"{AppEventEnum.MSGACK}{Obj.Props.id}";
                 byte[] buffer1 = Encoding.ASCII.GetBytes(data);
                 SockClient.Client.Send(buffer1);
-                new System.EventArgs();
                 OnGotMessage();
             }
         }
@@ -480,8 +478,7 @@ public static class SocketTcp
                     if (Trip.Props.id <= 0)
                     {
                         string sql = $"SELECT * FROM Trips WHERE id='{e.TripId}'";
-                        List<AppTripModel> trips = new List<AppTripModel>();
-                        trips = await Sqlite.db.QueryAsync<AppTripModel>(sql);
+                        List<AppTripModel> trips = await Sqlite.db.QueryAsync<AppTripModel>(sql);
                         if (trips.Count <= 0)
                         {
                             OnTripDataAccept(e);
@@ -570,7 +567,7 @@ public static class SocketTcp
                 string sql = "UPDATE Trips SET Status='CANCELLED' WHERE id=?;";
                 await Sqlite.db.ExecuteAsync(sql, data);
                 await SendAckTripCancel(data);
-                Stream sound = await FileSystem.OpenAppPackageFileAsync("slotmachine_alert.wav");
+                Stream sound = await FileSystem.OpenAppPackageFileAsync(ButtonsSoundsEnum.CancelService);
                 IAudioPlayer player = AudioManager.Current.CreatePlayer(sound);
                 player.PlaybackEnded += (sender, e) => { player.Dispose(); sound.Dispose(); };
                 player.Play();
@@ -618,8 +615,7 @@ public static class SocketTcp
         string jsonLoc = "{}";
         try
         {
-            AppLatLonAddModel loc = new AppLatLonAddModel();
-            loc = await GetLocation();
+            AppLatLonAddModel loc = await GetLocation();
             jsonLoc = Newtonsoft.Json.JsonConvert.SerializeObject(loc);
         }
         catch (Exception ex)
@@ -840,7 +836,7 @@ public static class SocketTcp
             string mode = "driving";
             string orig = $"{Src.StartLocation.Lat},{Src.StartLocation.Lng}";
             string dest = $"{Dest.StartLocation.Lat},{Dest.StartLocation.Lng}";
-            string key = "YOUR_GOOGLE_MAPS_API_KEY";
+            string key = Constants.GoogleMapsApiKey;
             string prms = $"?mode={mode}&origin={orig}&destination={dest}&key={key}";
 
             dynamic json = Newtonsoft.Json.JsonConvert.DeserializeObject(
