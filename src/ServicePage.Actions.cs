@@ -57,7 +57,7 @@ public partial class ServicePage: ContentPage
     }
     try
     {
-      await PlaySound("click_typewriter.wav");
+      await PlaySound(ButtonsSoundsEnum.Click);
       btnOnOff.IsEnabled = false;
       // Both the confirmation text and this branch treat "no socket client and status NONE" as the
       // off state; any other combination is handled as on, so the two tests must stay identical.
@@ -165,7 +165,7 @@ public partial class ServicePage: ContentPage
   {
     try
     {
-      await PlaySound("click_typewriter.wav");
+      await PlaySound(ButtonsSoundsEnum.Click);
       await DisplayAlert("LANTANIA", "Función no implementada aún.", "OK");
     }
     catch (Exception e)
@@ -193,7 +193,7 @@ public partial class ServicePage: ContentPage
       double _Lt = (_Lt1 + _Lt2) / 2;
       // The region is centred halfway between pickup and destination, with a radius of half the
       // trip distance. For example, GuestKm 8 centres the map on the midpoint with a 4 km radius.
-      double _Ra = (double)((double)SocketTcp.Trip.Props.GuestKm/2);
+      double _Ra = (double)SocketTcp.Trip.Props.GuestKm / 2;
       var to = new Location(_Lt, _Ln);
       var distance = Distance.FromKilometers(_Ra);
       MapSpan rangeMap = MapSpan.FromCenterAndRadius(to, distance);
@@ -211,7 +211,7 @@ public partial class ServicePage: ContentPage
   /// <param name="args"></param>
   private async void ActionBtnCancel(object sender, EventArgs args)
   {
-    List<AppItemIdTextModel> Census = new List<AppItemIdTextModel>();
+    List<AppItemIdTextModel> reasons = new List<AppItemIdTextModel>();
     try
     {
       // Which reasons are offered depends on the stage: ONFRONT lists CANCEL types and ONPICKUP
@@ -223,19 +223,19 @@ public partial class ServicePage: ContentPage
           case "ONFRONT":
             if (item.Type == "CANCEL")
             {
-              AppItemIdTextModel _Census = new AppItemIdTextModel();
-              _Census.Id = item.Id;
-              _Census.Text = item.Description;
-              Census.Add(_Census);
+              AppItemIdTextModel reason = new AppItemIdTextModel();
+              reason.Id = item.Id;
+              reason.Text = item.Description;
+              reasons.Add(reason);
             }
             break;
           case "ONPICKUP":
             if ((item.Type == "FORWARD"))
             {
-              AppItemIdTextModel _Census = new AppItemIdTextModel();
-              _Census.Id = item.Id;
-              _Census.Text = item.Description;
-              Census.Add(_Census);
+              AppItemIdTextModel reason = new AppItemIdTextModel();
+              reason.Id = item.Id;
+              reason.Text = item.Description;
+              reasons.Add(reason);
             }
             break;
         }
@@ -247,7 +247,7 @@ public partial class ServicePage: ContentPage
     {
       btnCancel.IsEnabled = false;
       string _message = "Cancelar/Abandonar Servicio? Elija Un Motivo.";
-      SelectionItemPopup _popup = new AppViews.SelectionItemPopup(_message, Census);
+      SelectionItemPopup _popup = new AppViews.SelectionItemPopup(_message, reasons);
       var resultpopup = await this.ShowPopupAsync<AppItemIdTextModel>(_popup, new PopupOptions() { Shape = null }, CancellationToken.None);
       // A null result means the popup was closed without a choice, so nothing is sent. The chosen
       // reason id travels as the status argument.
@@ -299,7 +299,7 @@ public partial class ServicePage: ContentPage
     try
     {
       btnLeft.IsEnabled = false;
-      await PlaySound("click_typewriter.wav");
+      await PlaySound(ButtonsSoundsEnum.Click);
       // The left button's action depends on the trip stage. The same tap moves WAITING to BUSY,
       // BUSY to ONROAD (a street fare started by the meter), and toggles between a stop and
       // driving.
@@ -372,7 +372,7 @@ public partial class ServicePage: ContentPage
     try
     {
       btnRight.IsEnabled = false;
-      await PlaySound("click_typewriter.wav");
+      await PlaySound(ButtonsSoundsEnum.Click);
       switch (SocketTcp.Status)
       {
         case "WAITING":
@@ -452,7 +452,7 @@ public partial class ServicePage: ContentPage
       await SocketTcp.Trip.Read(ev.TripId.ToString());
       // The begin and end GPS values arrive as JSON text and are parsed into lat/lng objects. A
       // parse failure is caught below, and nothing from this trip reaches the screen.
-      AppLatLonModel Loc0 = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSBegin, typeof(AppLatLonModel));
+      AppLatLonModel LocPickup = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSBegin, typeof(AppLatLonModel));
       AppLatLonModel LocDest = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSEnd, typeof(AppLatLonModel));
       StopsListView.TripStops.Clear();
       // The first list entry is a text summary with trip id, client, notes and fare breakdown. It
@@ -472,15 +472,15 @@ public partial class ServicePage: ContentPage
       _Details += $"_________________________" + Environment.NewLine;
       TripStopListViewItem _AddressDetail = new TripStopListViewItem();
       _AddressDetail.StartLocation.Address = _Details;
-      _AddressDetail.StartLocation.Lat = Loc0.Lat;
-      _AddressDetail.StartLocation.Lng = Loc0.Lng;
+      _AddressDetail.StartLocation.Lat = LocPickup.Lat;
+      _AddressDetail.StartLocation.Lng = LocPickup.Lng;
       _AddressDetail.Details = "Service #";
       _AddressDetail.IconUrl = "details_popup.png";
       StopsListView.TripStops.Add(_AddressDetail);
       TripStopListViewItem _AddressPick = new TripStopListViewItem();
       _AddressPick.StartLocation.Address = Gbl.FixAddressShort(SocketTcp.Trip.Props.AddressToPickup);
-      _AddressPick.StartLocation.Lat = Loc0.Lat;
-      _AddressPick.StartLocation.Lng = Loc0.Lng;
+      _AddressPick.StartLocation.Lat = LocPickup.Lat;
+      _AddressPick.StartLocation.Lng = LocPickup.Lng;
       _AddressPick.Details = "Recogida";
       _AddressPick.IconUrl = "home.png";
       StopsListView.TripStops.Add(_AddressPick);
@@ -510,7 +510,7 @@ public partial class ServicePage: ContentPage
         Label = "Recogida",
         Address = _AddressPick.StartLocation.Address,
         Type = PinType.Place,
-        Location = new Location(Loc0.Lat, Loc0.Lng),
+        Location = new Location(LocPickup.Lat, LocPickup.Lng),
       };
       PinEnd = new Maps.CustomPin()
       {
@@ -524,26 +524,26 @@ public partial class ServicePage: ContentPage
       // The red line runs from the car's current position to the pickup, and the blue line follows
       // the trip's stored steps from pickup to destination.
       AppDirectionsModel _Directions = await SocketTcp.GetDirections(_CurPin, _AddressPick);
-      Polyline polyline0 = new Polyline()
+      Polyline routeToPickup = new Polyline()
       {
         StrokeColor = Colors.Tomato,
         StrokeWidth = 12
       };
-      polyline0.Geopath.Add(new Location(_CurPin.StartLocation.Lat, _CurPin.StartLocation.Lng));
+      routeToPickup.Geopath.Add(new Location(_CurPin.StartLocation.Lat, _CurPin.StartLocation.Lng));
       foreach (TripStopListViewItem leg in _Directions.Steps)
       {
-        polyline0.Geopath.Add(new Location(leg.StartLocation.Lat, leg.StartLocation.Lng));
-        polyline0.Geopath.Add(new Location(leg.EndLocation.Lat, leg.EndLocation.Lng));
+        routeToPickup.Geopath.Add(new Location(leg.StartLocation.Lat, leg.StartLocation.Lng));
+        routeToPickup.Geopath.Add(new Location(leg.EndLocation.Lat, leg.EndLocation.Lng));
       }
-      Polyline polyline1 = new Polyline()
+      Polyline routeOfTrip = new Polyline()
       {
         StrokeColor = Colors.Blue,
         StrokeWidth = 12
       };
       foreach (AppTripStepModel item in SocketTcp.Trip.Props.Steps_)
       {
-        polyline1.Geopath.Add(new Location(item.StartLat, item.StartLng));
-        polyline1.Geopath.Add(new Location(item.EndLat, item.EndLng));
+        routeOfTrip.Geopath.Add(new Location(item.StartLat, item.StartLng));
+        routeOfTrip.Geopath.Add(new Location(item.EndLat, item.EndLng));
       }
       string _Photo = $"{AppConfigModel.UrlPhotosPassengers}{SocketTcp.Trip.Props.ClientId}.jpg";
       // Caching is off so an updated passenger photo is fetched again for each trip.
@@ -564,19 +564,19 @@ public partial class ServicePage: ContentPage
           // no zoom.
           if (SocketTcp.Trip.Props.GuestKm > 0)
           {
-            double _Ln1 = (double)_AddressPick.StartLocation.Lng;
-            double _Ln2 = (double)_AddressDrop.StartLocation.Lng;
-            double _Lt1 = (double)_AddressPick.StartLocation.Lat;
-            double _Lt2 = (double)_AddressDrop.StartLocation.Lat;
+            double _Ln1 = _AddressPick.StartLocation.Lng;
+            double _Ln2 = _AddressDrop.StartLocation.Lng;
+            double _Lt1 = _AddressPick.StartLocation.Lat;
+            double _Lt2 = _AddressDrop.StartLocation.Lat;
             double _Ln = (_Ln1 + _Ln2) / 2;
             double _Lt = (_Lt1 + _Lt2) / 2;
-            double _Ra = (double)((double)SocketTcp.Trip.Props.GuestKm / 2);
+            double _Ra = (double)SocketTcp.Trip.Props.GuestKm / 2;
             var to = new Location(_Lt, _Ln);
             var distance = Distance.FromKilometers(_Ra);
             MapSpan rangeMap = MapSpan.FromCenterAndRadius(to, distance);
             map.Pins.Add(PinEnd);
-            map.MapElements.Add(polyline0);
-            map.MapElements.Add(polyline1);
+            map.MapElements.Add(routeToPickup);
+            map.MapElements.Add(routeOfTrip);
             map.MoveToRegion(rangeMap);
           }
           listTripStops.BindingContext = StopsListView;
@@ -590,7 +590,7 @@ public partial class ServicePage: ContentPage
         catch (Exception) { }
       });
       await Shell.Current.GoToAsync("//ServicePage");
-      await PlaySound("click_accept.wav");
+      await PlaySound(ButtonsSoundsEnum.AcceptService);
     }
     catch (Exception ex)
     {

@@ -481,11 +481,11 @@ public partial class ServicePage : ContentPage
                 // changes once that callback has run on the main thread.
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    // 10000000 ticks is one second. When less than a second is left, the time is
-                    // set to zero, because TimeOnly would reject a negative tick count.
-                    if (oTime.Ticks >= 10000000)
+                    // When less than a second is left, the time is set to zero, because TimeOnly
+                    // would reject a negative tick count.
+                    if (oTime.Ticks >= TimeSpan.TicksPerSecond)
                     {
-                        oTime = new TimeOnly(oTime.Ticks - 10000000);
+                        oTime = new TimeOnly(oTime.Ticks - TimeSpan.TicksPerSecond);
                     }
                     else
                     {
@@ -652,8 +652,8 @@ public partial class ServicePage : ContentPage
                     lblTurnoZona.Text = "🏢" + SocketTcp.Turn.ZoneName;
                     lblTurnoNum.Text  = SocketTcp.Turn.Turn + "🚖";
 
-                    var sDoIt = "ZONA:"+SocketTcp.Turn.ZoneName + " - #"+ SocketTcp.Turn.Turn;
-                    var toast = Toast.Make(sDoIt, CommunityToolkit.Maui.Core.ToastDuration.Long, 18);
+                    var turnText = "ZONA:"+SocketTcp.Turn.ZoneName + " - #"+ SocketTcp.Turn.Turn;
+                    var toast = Toast.Make(turnText, CommunityToolkit.Maui.Core.ToastDuration.Long, 18);
                     var cancellationTokenSource = new CancellationTokenSource();
 
                     _ = toast.Show(cancellationTokenSource.Token);
@@ -681,7 +681,7 @@ public partial class ServicePage : ContentPage
         try
         {
 
-            await PlaySound("notionturn.wav");
+            await PlaySound(ButtonsSoundsEnum.NotiOnTurn);
         }
         catch (Exception ex)
         {

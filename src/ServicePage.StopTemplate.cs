@@ -23,7 +23,7 @@ namespace LantaNia
                 BackgroundColor = Color.FromArgb("#E6FFEA")
             };
             // Inicializa un Label con binding a Address
-            var label = new Label
+            var addressLabel = new Label
             {
                 LineBreakMode = LineBreakMode.TailTruncation,
                 TextColor = Color.FromArgb("#24195D"),
@@ -31,12 +31,12 @@ namespace LantaNia
                 FontAutoScalingEnabled = false,
                 VerticalOptions = LayoutOptions.Center
             };
-            Grid.SetRow(label, 0);
-            Grid.SetColumn(label, 0);
-            label.SetBinding(Label.TextProperty, new Binding(path: "StartLocation.Address"));
-            grid.Children.Add(label);
+            Grid.SetRow(addressLabel, 0);
+            Grid.SetColumn(addressLabel, 0);
+            addressLabel.SetBinding(Label.TextProperty, new Binding(path: "StartLocation.Address"));
+            grid.Children.Add(addressLabel);
             // Inicializa un Label con binding a Details
-            var label1 = new Label
+            var detailsLabel = new Label
             {
                 LineBreakMode = LineBreakMode.TailTruncation,
                 TextColor = Color.FromArgb("#24195D"),
@@ -45,10 +45,10 @@ namespace LantaNia
                 FontAttributes = FontAttributes.Italic,
                 VerticalOptions = LayoutOptions.Center
             };
-            Grid.SetRow(label1, 1);
-            Grid.SetColumn(label1, 0);
-            label1.SetBinding(Label.TextProperty, new Binding(path: "Details"));
-            grid.Children.Add(label1);
+            Grid.SetRow(detailsLabel, 1);
+            Grid.SetColumn(detailsLabel, 0);
+            detailsLabel.SetBinding(Label.TextProperty, new Binding(path: "Details"));
+            grid.Children.Add(detailsLabel);
             // Inicializa un ImageButton con binding a IconUrl y comandos
             var imageButton = new ImageButton
             {

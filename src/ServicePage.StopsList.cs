@@ -26,67 +26,67 @@ public partial class ServicePage : ContentPage
 
                 // The whole summary (ride number, passenger, notes and fare breakdown) goes into
                 // the Address of one item, so it renders as a single row at the top of the list.
-                string mDelimiter = $"🔢 {SocketTcp.Trip.Props.id}{Environment.NewLine}";
-                mDelimiter += $"‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾" + Environment.NewLine;
-                mDelimiter += $"👥 {SocketTcp.Trip.Props.ClientName}.{Environment.NewLine}📋 {SocketTcp.Trip.Props.Notes}.{Environment.NewLine}";
-                mDelimiter += $"_________________________" + Environment.NewLine;
-                mDelimiter += $"|DETALLE DEL SERVICIO|" + Environment.NewLine;
+                string details = $"🔢 {SocketTcp.Trip.Props.id}{Environment.NewLine}";
+                details += $"‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾" + Environment.NewLine;
+                details += $"👥 {SocketTcp.Trip.Props.ClientName}.{Environment.NewLine}📋 {SocketTcp.Trip.Props.Notes}.{Environment.NewLine}";
+                details += $"_________________________" + Environment.NewLine;
+                details += $"|DETALLE DEL SERVICIO|" + Environment.NewLine;
 
-                mDelimiter += $"‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾" + Environment.NewLine;
+                details += $"‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾‾" + Environment.NewLine;
 
-                mDelimiter += $"🚖 {SocketTcp.Trip.Props.GuestPriceClientNet.ToString(Gbl.FmtPrice)} (SERVICIO)." + Environment.NewLine;
+                details += $"🚖 {SocketTcp.Trip.Props.GuestPriceClientNet.ToString(Gbl.FmtPrice)} (SERVICIO)." + Environment.NewLine;
                 // The night/holiday surcharge line appears only when it is above zero; extra fees
                 // are listed one line each, and there are none when FeeOthers_ is empty.
                 if (SocketTcp.Trip.Props.PriceSurcharge > 0)
                 {
-                    mDelimiter += $"🌟 {SocketTcp.Trip.Props.PriceSurcharge.ToString(Gbl.FmtPrice)} (RECARGO NOCT/FER.)." + Environment.NewLine;
+                    details += $"🌟 {SocketTcp.Trip.Props.PriceSurcharge.ToString(Gbl.FmtPrice)} (RECARGO NOCT/FER.)." + Environment.NewLine;
                 }
                 foreach (AppTripPriceOtherModel subItem in SocketTcp.Trip.Props.FeeOthers_)
                 {
-                    mDelimiter += $"🛄 {subItem.FeePrice.ToString(Gbl.FmtPrice)} ({subItem.FeeName}).{Environment.NewLine}";
+                    details += $"🛄 {subItem.FeePrice.ToString(Gbl.FmtPrice)} ({subItem.FeeName}).{Environment.NewLine}";
                 }
-                mDelimiter += $"💲 {SocketTcp.Trip.Props.PriceTotal.ToString(Gbl.FmtPrice)} (TOTAL A PAGAR)." + Environment.NewLine;
-                mDelimiter += $"_________________________" + Environment.NewLine;
+                details += $"💲 {SocketTcp.Trip.Props.PriceTotal.ToString(Gbl.FmtPrice)} (TOTAL A PAGAR)." + Environment.NewLine;
+                details += $"_________________________" + Environment.NewLine;
 
                 var item = new TripStopListViewItem();
-                item.StartLocation.Address = mDelimiter;
+                item.StartLocation.Address = details;
                 item.StartLocation.Lat = locA.Lat;
                 item.StartLocation.Lng = locA.Lng;
                 item.Details = "Service #";
                 item.IconUrl = "details_popup.png";
                 StopsListView.TripStops.Add(item);
 
-                var item2 = new TripStopListViewItem();
-                item2.StartLocation.Address = Gbl.FixAddressShort(SocketTcp.Trip.Props.AddressToPickup);
+                var pickupItem = new TripStopListViewItem();
+                pickupItem.StartLocation.Address = Gbl.FixAddressShort(SocketTcp.Trip.Props.AddressToPickup);
                 // The pickup row reuses the GPSBegin coordinates, the same ones as the summary
                 // row.
-                item2.StartLocation.Lat = locA.Lat;
-                item2.StartLocation.Lng = locA.Lng;
-                item2.Details = "Recogida";
-                item2.IconUrl = "home.png";
-                StopsListView.TripStops.Add(item2);
+                pickupItem.StartLocation.Lat = locA.Lat;
+                pickupItem.StartLocation.Lng = locA.Lng;
+                pickupItem.Details = "Recogida";
+                pickupItem.IconUrl = "home.png";
+                StopsListView.TripStops.Add(pickupItem);
 
                 // Stops are listed only when MultiStop is set, whatever Stops_ holds; stop rows
                 // carry an address but no coordinates.
                 if (SocketTcp.Trip.Props.MultiStop)
                 {
-                    foreach (AppTripStopModel mResult in SocketTcp.Trip.Props.Stops_)
+                    foreach (AppTripStopModel tripStop in SocketTcp.Trip.Props.Stops_)
                     {
-                        var item1 = new TripStopListViewItem();
-                        item1.StartLocation.Address = Gbl.FixAddressShort(mResult.Address);
-                        item1.Details = "Parada";
-                        item1.IconUrl = "stop.png";
-                        StopsListView.TripStops.Add(item1);
+                        var stopItem = new TripStopListViewItem();
+                        stopItem.StartLocation.Address = Gbl.FixAddressShort(tripStop.Address);
+                        stopItem.Details = "Parada";
+                        stopItem.IconUrl = "stop.png";
+                        StopsListView.TripStops.Add(stopItem);
                     }
                 }
 
-                var item3 = new TripStopListViewItem();
-                item3.StartLocation.Address = Gbl.FixAddressShort(SocketTcp.Trip.Props.AddressToDropOff);
-                item3.StartLocation.Lat = locB.Lat;
-                item3.StartLocation.Lng = locB.Lng;
-                item3.Details = "Destino";
-                item3.IconUrl = "point_end.png";
-                StopsListView.TripStops.Add(item3);
+                var dropOffItem = new TripStopListViewItem();
+                dropOffItem.StartLocation.Address = Gbl.FixAddressShort(SocketTcp.Trip.Props.AddressToDropOff);
+                dropOffItem.StartLocation.Lat = locB.Lat;
+                dropOffItem.StartLocation.Lng = locB.Lng;
+                dropOffItem.Details = "Destino";
+                dropOffItem.IconUrl = "point_end.png";
+                StopsListView.TripStops.Add(dropOffItem);
 
 
                 // Controls may only be touched on the main thread; the list is built first and
@@ -125,20 +125,20 @@ public partial class ServicePage : ContentPage
             }
             else
             {
-                string mDelimiter = $"TAXIMETRO TARIFA." + Environment.NewLine;
-                mDelimiter += $"¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯" + Environment.NewLine;
-                mDelimiter += $"$ Km. {Gbl.FeeParams.FeeStServPriceKm.ToString(Gbl.FmtPrice)}" + Environment.NewLine;
-                mDelimiter += $"$ Min. {Gbl.FeeParams.FeeStServPriceMin.ToString(Gbl.FmtPrice)}" + Environment.NewLine;
-                mDelimiter += $"$ AMB FQ. {Gbl.FeeParams.FeeServiceFQ}{Environment.NewLine}";
-                mDelimiter += $"$ Recargo Noct. {Gbl.FeeParams.FeePriceSurcharge.ToString(Gbl.FmtPrice)}" + Environment.NewLine;
+                string details = $"TAXIMETRO TARIFA." + Environment.NewLine;
+                details += $"¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯¯" + Environment.NewLine;
+                details += $"$ Km. {Gbl.FeeParams.FeeStServPriceKm.ToString(Gbl.FmtPrice)}" + Environment.NewLine;
+                details += $"$ Min. {Gbl.FeeParams.FeeStServPriceMin.ToString(Gbl.FmtPrice)}" + Environment.NewLine;
+                details += $"$ AMB FQ. {Gbl.FeeParams.FeeServiceFQ}{Environment.NewLine}";
+                details += $"$ Recargo Noct. {Gbl.FeeParams.FeePriceSurcharge.ToString(Gbl.FmtPrice)}" + Environment.NewLine;
                 // Remove(5, 3) cuts "HH:mm:ss" down to "HH:mm", for example "22:00:00" becomes
                 // "22:00"; the value must be at least 8 characters long.
-                mDelimiter += $"🕗{Gbl.FeeParams.FeeSurchargeBegin.Remove(5, 3)} 🕔{Gbl.FeeParams.FeeSurchargeEnd.Remove(5, 3)}{Environment.NewLine}";
+                details += $"🕗{Gbl.FeeParams.FeeSurchargeBegin.Remove(5, 3)} 🕔{Gbl.FeeParams.FeeSurchargeEnd.Remove(5, 3)}{Environment.NewLine}";
 
                 StopsListView.TripStops.Clear();
 
                 var item = new TripStopListViewItem();
-                item.StartLocation.Address = mDelimiter;
+                item.StartLocation.Address = details;
                 // Zero coordinates mark a street hail row that has no location.
                 item.StartLocation.Lat = 0;
                 item.StartLocation.Lng = 0;
@@ -181,8 +181,8 @@ public partial class ServicePage : ContentPage
                 try
                 {
                     var cancellationTokenSource = new CancellationTokenSource();
-                    var background = CommunityToolkit.Maui.Alerts.Toast.Make(message, textSize: 18);
-                    background.Show(cancellationTokenSource.Token);
+                    var toast = CommunityToolkit.Maui.Alerts.Toast.Make(message, textSize: 18);
+                    toast.Show(cancellationTokenSource.Token);
                 }
                 catch (Exception)
                 { }

@@ -113,9 +113,7 @@ public partial class ServicePage : ContentPage
     {
         try
         {
-            AppLatLonAddModel loc = new AppLatLonAddModel();
-
-            loc = await SocketTcp.GetLocation();
+            AppLatLonAddModel loc = await SocketTcp.GetLocation();
 
             var thisLoc = new Microsoft.Maui.Devices.Sensors.Location(loc.Lat, loc.Lng);
 
@@ -175,7 +173,7 @@ public partial class ServicePage : ContentPage
     {
         try
         {
-            long tt = (long)(((TaxiMeterLapEventArgs)e).Sec * 10000000);
+            long tt = (long)(((TaxiMeterLapEventArgs)e).Sec * TimeSpan.TicksPerSecond);
             TimeOnly to = new TimeOnly(tt);
             string sign = "";
             if (lblCronoMeter.Text.StartsWith("🚕"))
@@ -211,7 +209,7 @@ public partial class ServicePage : ContentPage
 
             if (args.Speed >= 25.0)
             {
-                await PlaySound("alarm_speed.mp3");
+                await PlaySound(ButtonsSoundsEnum.AlarmSpeed);
             }
 
             MainThread.BeginInvokeOnMainThread(async () =>
@@ -247,13 +245,13 @@ public partial class ServicePage : ContentPage
 
     private async void OnGotLocation(object sender, EventArgs e)
     {
-        AppLatLonModel Lon;
+        AppLatLonModel LatLon;
         Microsoft.Maui.Devices.Sensors.Location TripLoc;
 
         try
         {
             LocationGotEventArgs args = (LocationGotEventArgs)e;
-            Lon = new AppLatLonModel();
+            LatLon = new AppLatLonModel();
             TripLoc = new Microsoft.Maui.Devices.Sensors.Location();
 
             double km = 99;
@@ -369,8 +367,8 @@ public partial class ServicePage : ContentPage
                             swForNotiOndone = true;
 
                             // gets the locationm of the Trip
-                            Lon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSBegin, typeof(AppLatLonModel));
-                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(Lon.Lat, Lon.Lng);
+                            LatLon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSBegin, typeof(AppLatLonModel));
+                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(LatLon.Lat, LatLon.Lng);
 
                             // gets the distance
                             km = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(TripLoc, args.MyLocation, DistanceUnits.Kilometers);
@@ -392,7 +390,7 @@ public partial class ServicePage : ContentPage
 
                                     btnLeft.IsEnabled = false;
 
-                                    await PlaySound("notienfrente.wav");
+                                    await PlaySound(ButtonsSoundsEnum.NotiOnfront);
                                 }
 
                                 lblCronoMeter.Text = ft;
@@ -402,8 +400,8 @@ public partial class ServicePage : ContentPage
 
                         case "ONFRONT":
                             // gets the locationm of the Trip
-                            Lon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSBegin, typeof(AppLatLonModel));
-                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(Lon.Lat, Lon.Lng);
+                            LatLon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSBegin, typeof(AppLatLonModel));
+                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(LatLon.Lat, LatLon.Lng);
 
                             // gets the distance
                             km = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(TripLoc, args.MyLocation, DistanceUnits.Kilometers);
@@ -416,7 +414,7 @@ public partial class ServicePage : ContentPage
                                 if (km >= 0.100)
                                 {
                                     await ServiceMeterStart("ONROUTE");
-                                    await PlaySound("notionroute.wav");
+                                    await PlaySound(ButtonsSoundsEnum.NotiOnroute);
                                 }
                             });
 
@@ -433,8 +431,8 @@ public partial class ServicePage : ContentPage
                             if (!swForNotiOndone) { break; }
 
                             // gets the locationm of the Trip
-                            Lon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSEnd, typeof(AppLatLonModel));
-                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(Lon.Lat, Lon.Lng);
+                            LatLon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSEnd, typeof(AppLatLonModel));
+                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(LatLon.Lat, LatLon.Lng);
 
                             // gets the distance
                             km = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(TripLoc, args.MyLocation, DistanceUnits.Kilometers);
@@ -452,7 +450,7 @@ public partial class ServicePage : ContentPage
                                 // cuando llego a la parada dejo el sistema silencioso porq cuando
                                 // encuentro otro viaje me sale el mensaje viaje n especificado, son
                                 // ruidos inecesarios, a exepcion de si el status es ''
-                                await PlaySound("notiondone.wav");
+                                await PlaySound(ButtonsSoundsEnum.NotiOndone);
                             }
 
                             break;
@@ -465,8 +463,8 @@ public partial class ServicePage : ContentPage
                             });
 
                             // gets the locationm of the Trip
-                            Lon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSEnd, typeof(AppLatLonModel));
-                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(Lon.Lat, Lon.Lng);
+                            LatLon = (AppLatLonModel)await AppMod.JsonToClass(SocketTcp.Trip.Props.GPSEnd, typeof(AppLatLonModel));
+                            TripLoc = new Microsoft.Maui.Devices.Sensors.Location(LatLon.Lat, LatLon.Lng);
 
                             // gets the distance
                             km = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(TripLoc, args.MyLocation, DistanceUnits.Kilometers);
@@ -475,7 +473,7 @@ public partial class ServicePage : ContentPage
                             {
                                 SocketTcp.SendFinish();
 
-                                await PlaySound("notiwaiting.wav");
+                                await PlaySound(ButtonsSoundsEnum.NotiWaiting);
                             }
                             break;
 
@@ -577,7 +575,7 @@ public partial class ServicePage : ContentPage
             {
                 ShowZoneTurn();
 
-                await PlaySound("notionturn.wav");
+                await PlaySound(ButtonsSoundsEnum.NotiOnTurn);
             }
             else
             {
@@ -618,8 +616,7 @@ public partial class ServicePage : ContentPage
                         break;
 
                     default:
-                        AppLatLonAddModel p = new AppLatLonAddModel();
-                        p = await SocketTcp.GetLocation();
+                        AppLatLonAddModel p = await SocketTcp.GetLocation();
                         loc.Lng = p.Lng;
                         loc.Lat = p.Lat;
                         break;
@@ -627,8 +624,7 @@ public partial class ServicePage : ContentPage
             }
             else
             {
-                AppLatLonAddModel p = new AppLatLonAddModel();
-                p = await SocketTcp.GetLocation();
+                AppLatLonAddModel p = await SocketTcp.GetLocation();
                 loc.Lng = p.Lng;
                 loc.Lat = p.Lat;
             }
