@@ -24,7 +24,7 @@ namespace LantaNia
 
     /// <summary>
     /// Each URL must match the name the server stores: UploadPhoto sends "{Id}{target}.jpg" and the
-    /// suffixes here must equal the btnName values in TakePhoto, e.g. Id 42 with "LIC" gives
+    /// suffixes here must equal the target values in TakePhoto, e.g. Id 42 with "LIC" gives
     /// ...42LIC.jpg. The strings are built when the page is created, so they keep the Gbl.User.Id
     /// of that moment.
     /// </summary>
@@ -74,7 +74,7 @@ namespace LantaNia
       {
 
         var button = (ImageButton)sender;
-        string btnName = "";
+        string target = "";
 
         if (MediaPicker.Default.IsCaptureSupported)
         {
@@ -91,35 +91,35 @@ namespace LantaNia
             // upload as "{Id}.jpg" with an empty suffix.
             if (button == btnSelfie)
             {
-              btnName = "FACE";
+              target = "FACE";
             }
             else if (button == btnIDFront)
             {
-              btnName = "IDFront";
+              target = "IDFront";
             }
             else if (button == btnIDBack)
             {
-              btnName = "IDBack";
+              target = "IDBack";
             }
             else if (button == btnLic)
             {
-              btnName = "LIC";
+              target = "LIC";
             }
             else if (button == btnPro)
             {
-              btnName = "PRO";
+              target = "PRO";
             }
             else if (button == btnTec)
             {
-              btnName = "TEC";
+              target = "TEC";
             }
             else if (button == btnSoat)
             {
-              btnName = "SOAT";
+              target = "SOAT";
             }
             else if (button == btnTaxiGrant)
             {
-              btnName = "TAXIGRANT";
+              target = "TAXIGRANT";
             }
 
             // The stream from FixForWebAsync is consumed by the upload, so both usings must stay
@@ -127,7 +127,7 @@ namespace LantaNia
             using (Stream sourceStream = await photo.OpenReadAsync())
             using (var destStream = await ImageOrientationService.FixForWebAsync(sourceStream))
             {
-              await UploadPhoto(destStream, btnName);
+              await UploadPhoto(destStream, target);
 
               // A new UriImageSource with caching off forces the image to be fetched again;
               // reusing a cached source would show the previous photo under the same URL.

@@ -41,9 +41,9 @@ public partial class Login : ContentPage
             {
                 // The XAML sets each button's Value to "0" or "1", and that value is passed to
                 // SetServer as the zone's server index.
-                int plex = int.Parse(radioButton.Value.ToString());
-                if (plex >= 0)
-                    MauiProgram.SetServer(plex);
+                int office = int.Parse(radioButton.Value.ToString());
+                if (office >= 0)
+                    MauiProgram.SetServer(office);
             }
         }
         catch (Exception ex) { Gbl.LogErrorHttp("Login.OnOfficeRadioButtonCheckedChanged:" + ex.Message); }
@@ -70,8 +70,8 @@ public partial class Login : ContentPage
             // Sign-in goes on only after an explicit "SI"; if reading or showing the privacy notice
             // throws, the catch logs it and stops here too.
             string content = await Gbl.ReadTextFile("MsgPrivacy.txt");
-            bool retE = await DisplayAlert("📜 PRIVACIDAD Y DATOS", content, "SI", "NO");
-            if (!retE)
+            bool acceptPrivacy = await DisplayAlert("📜 PRIVACIDAD Y DATOS", content, "SI", "NO");
+            if (!acceptPrivacy)
             {
                 await DisplayAlert("LANTANIA", "Debe aceptar la política de privacidad para continuar.", "OK");
                 return;
@@ -84,7 +84,7 @@ public partial class Login : ContentPage
             this.ShowPopup(loadingPopup, new PopupOptions { Shape = null });
             btnStart.IsEnabled = false;
             IAudioManager audioManager = AudioManager.Current;
-            var strm = await FileSystem.OpenAppPackageFileAsync("click_typewriter.wav");
+            var strm = await FileSystem.OpenAppPackageFileAsync(ButtonsSoundsEnum.Click);
             var player = audioManager.CreatePlayer(strm);
             player.PlaybackEnded += (s, e) => { player.Dispose(); strm.Dispose(); };
             player.Play();
@@ -136,7 +136,7 @@ public partial class Login : ContentPage
             this.ShowPopup(loadingPopup, new PopupOptions { Shape = null });
             btnForget.IsEnabled = false;
             IAudioManager audioManager = AudioManager.Current;
-            var audioStream = await FileSystem.OpenAppPackageFileAsync("click_typewriter.wav");
+            var audioStream = await FileSystem.OpenAppPackageFileAsync(ButtonsSoundsEnum.Click);
             var player = audioManager.CreatePlayer(audioStream);
             player.PlaybackEnded += (s, e) => { player.Dispose(); audioStream.Dispose(); };
             player.Play();

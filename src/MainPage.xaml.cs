@@ -72,8 +72,8 @@ namespace LantaNia
                 var status = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
                 if (status != PermissionStatus.Granted)
                 {
-                    var i = await Gbl.ReadTextFile("MsgBGLocation.txt");
-                    var result = await DisplayAlert("📜 PERMISO DE UBICACIÓN", i, "SI", "NO");
+                    var content = await Gbl.ReadTextFile("MsgBGLocation.txt");
+                    var result = await DisplayAlert("📜 PERMISO DE UBICACIÓN", content, "SI", "NO");
                     if (!result)
                     {
                         await DisplayAlert("LANTANIA", "La app necesita permisos en segundo plano para poder brindar los servicios al taxi mas cercano y por seguridad del mismo taxista y pasajero.", "OK");
